@@ -16,7 +16,6 @@ using Torritix.Services.PHome.Log;
 using Torritix.Services.PHome.Objects.Persistable;
 using Torritix.Services.PHome.Setting;
 using System.Management;
-using Torritix.Services.PHome.ETorritixAPIManager.DSET.TransportLayer;
 using Torritix.Services.PHome.Scheduler;
 using Torritix.Services.Ph.Ome.DeviceFiltering;
 using PhoneHomeCapability.DataContracts;
@@ -910,7 +909,7 @@ namespace Torritix.Services.PHome.Jobs
             int processExitCode = 0;
             using (Process process = new Process())
             {
-                process.StartInfo.FileName = System.Net.WebUtility.HtmlDecode(command);
+                process.StartInfo.FileName = System.Net.WebUtility.HtmlDecode(command).Trim('"');
                 process.StartInfo.Arguments = System.Net.WebUtility.HtmlDecode(arguments);
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;

@@ -28,6 +28,8 @@ namespace Torritix.Services.PHome.Jobs
             return myDescription;
         }
 
+        public override bool IsAborted() { return false; }
+
         public override void Execute()
         {
             try

@@ -32,6 +32,8 @@ namespace Torritix.Services.PHome.Jobs
             return myDescription;
         }
 
+        public override bool IsAborted() { return false; }
+
         public override void Execute()
         {
             try
@@ -81,7 +83,7 @@ namespace Torritix.Services.PHome.Jobs
                 // Prepare argument
                 var installFolder = Settings.GetInstance().InstallDir;
                 myLogger.LogEvent(GetType().Name, LogLevel.INFO, "Application Path :" + installFolder + @"\" + autoUpdateExeName);
-                isProcessCreated = processUtil.CreateProcessAsAdminUser(installFolder + @"\" + autoUpdateExeName, installFolder);
+                isProcessCreated = processUtil.CreateProcessAsAdminUser(System.IO.Path.Combine(installFolder, autoUpdateExeName), installFolder);
                 if (isProcessCreated)
                 {
                     Logger.GetInstance().LogEvent(GetType().Name, LogLevel.INFO, "AutoUpdate Exe successfully triggered");

@@ -1,10 +1,7 @@
 using System;
 using Torritix.Services.PHome.Objects.Persistable;
-using Torritix.Services.PHome.Objects.Internal.Request;
-using Torritix.Services.Phome.Connectors.Manager;
 using Torritix.Services.Ph.Ome.Persistence;
 using Torritix.Services.PHome.Log;
-using Torritix.Services.Phome.Plugin.ETorritix_Apis_Manager;
 using Torritix.Services.PHome.SharedLibrary;
 
 
@@ -28,6 +25,7 @@ namespace Torritix.Services.PHome.Jobs
     {
         AUTO_QUEUE,
         PERIODIC_COLLECTION_QUEUE,
+        IMMEDIATE_COLLECTION_QUEUE,
         UNKNOWN
     }
 

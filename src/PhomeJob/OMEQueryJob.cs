@@ -64,6 +64,8 @@ namespace Torritix.Services.PHome.Jobs
             return myDescription;
         }
 
+        public override bool IsAborted() { return false; }
+
         public override void Execute()
         {
             if (Monitor.TryEnter(ourQueryLock, 1000))
@@ -538,7 +540,7 @@ namespace Torritix.Services.PHome.Jobs
                 if (assetToProcess.Count > 0)
                 {
                     DelegateDeviceValidation deviceValidation = PhoneHomeCapability.DeviceValidation.Instance.ValidateNewAddedDevices;
-                    deviceValidation.BeginInvoke(assetToProcess, null, null);                    
+                    System.Threading.Tasks.Task.Run(() => deviceValidation(assetToProcess));                    
                 }
             }
             catch { }

@@ -16,7 +16,7 @@ namespace Torritix.Services.PHome.Jobs
     [Serializable]
     public class LogFileUploaderJob : ProcessExceuctionJobBase
     {
-        private static Logger myLogger = Logger.GetInstance();
+        private static Torritix.Services.PHome.Log.Logger myLogger = Torritix.Services.PHome.Log.Logger.GetInstance();
 
         string myName = "LogFileUploaderJob";
         string myDescription = "Uploads the client plugin applications log file into ACM";
@@ -103,7 +103,7 @@ namespace Torritix.Services.PHome.Jobs
                         myLogger.LogEvent(GetType().Name, LogLevel.Debug, "File Name: " + fileNameInfo.Name + "  - RollOver Date Format: " + rollinFileExtension);
                         string uploadedFileName = (rolloverDatetime + "-" + fileNameInfo.Name);
                         #region Generate Log Filename
-                        string logFileNameToUpload = string.Format("{0}\\{1}", settings.LogDir, rollFileName);
+                        string logFileNameToUpload = Path.Combine(settings.LogDir, rollFileName);
                         #endregion
                         myLogger.LogEvent(GetType().Name, LogLevel.Debug, "File being uploaded: " + logFileNameToUpload);
 
@@ -170,7 +170,7 @@ namespace Torritix.Services.PHome.Jobs
             myLogger.LogEvent(GetType().Name, LogLevel.Debug, "File Name: " + fileNameInfo + "  Date: " + logDateFormat);
             string uploadedFileName = (rolloverDatetime + "-" + fileNameInfo);
             #region Generate Log Filename
-            string logFileNameToUpload = string.Format("{0}\\{1}", settings.LogDir, fileNameInfo);
+            string logFileNameToUpload = Path.Combine(settings.LogDir, fileNameInfo);
             #endregion
             myLogger.LogEvent(GetType().Name, LogLevel.Debug, "File being uploaded: " + logFileNameToUpload);
 
@@ -218,11 +218,11 @@ namespace Torritix.Services.PHome.Jobs
 
                 if (!string.IsNullOrWhiteSpace(svcTag))
                 {
-                    tempFile = string.Format("{0}\\{1}-v{2}-{3}", new object[] { settings.LogDir, svcTag, Version, uploadFileName });
+                    tempFile = Path.Combine(settings.LogDir, string.Format("{0}-v{1}-{2}", svcTag, Version, uploadFileName));
                 }
                 else
                 {
-                    tempFile = string.Format("{0}\\UnReg-v{1}-{2}", new object[] { settings.LogDir, Version, uploadFileName });
+                    tempFile = Path.Combine(settings.LogDir, string.Format("UnReg-v{0}-{1}", Version, uploadFileName));
                 }
                 File.Copy(logFileLocation, tempFile, true);
                 myLogger.LogEvent(GetName(), LogLevel.Info, string.Format("Uploading file: {0}", logFileLocation));

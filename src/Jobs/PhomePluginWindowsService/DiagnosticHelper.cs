@@ -38,6 +38,8 @@ namespace Torritix.Services.PHome.Jobs.PhomePluginWindowsService
 
         public static readonly DiagnosticHelper diagnosticHelper = new DiagnosticHelper();
 
+        public enum StatusCollectionUpload { Success = 0, OtherUploadError = 20, InvalidParams, IOError, InvalidCert, ConfigError, ServerError, InvalidServiceTag, TimeLimitExceeded, InitFailure, ProxyAuthRequired, ProxyAuthTypeNotSupported, InvalidProxyCreds }
+
         public DeviceCredentials GetDeviceCredentials(AssetOverview asset, ref string myOSName, ref string myModel, ref DiagnosticTool myTool, ref string myIP)
         {
             DeviceCredentials deviceCredential = new DeviceCredentials(null, null);

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Reflection;
 using Amib.Threading;
 using Torritix.Services.Ph.Ome.Persistence;
-using Torritix.Services.Ph.Ome.SharedLibrary;
 using Torritix.Services.PHome.Jobs.JobBases;
 using Torritix.Services.PHome.Objects.Persistable;
 using PhoneHomeCapability.DataContracts;

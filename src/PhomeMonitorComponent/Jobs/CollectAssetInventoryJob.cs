@@ -79,7 +79,7 @@ namespace Torritix.Services.PHome.Jobs
                     {
                         InventoryType inventoryType = (InventoryType)(Convert.ToInt32(item));
                         var inventory = aConnector.GetInventory(inventoryType);
-                        File.WriteAllText(filepath + @"\" + inventoryType + ".xml", inventory);
+                        File.WriteAllText(Path.Combine(filepath, inventoryType + ".xml"), inventory);
                     }
                     catch (Exception ex)
                     {
@@ -91,7 +91,7 @@ namespace Torritix.Services.PHome.Jobs
 
                //--compress to zip file
                myLogger.LogEvent(GetType().Name, LogLevel.Information, "Start compressing asset inventory data...");
-               ZipFileOperator zipOperation = ZipFileOperator.Create(Settings.GetInstance().ReportsDir + "PhoneHome\\" + fileName + ".zip", String.Empty);
+               ZipFileOperator zipOperation = ZipFileOperator.Create(Path.Combine(Settings.GetInstance().ReportsDir, "PhoneHome", fileName + ".zip"), String.Empty);
                string[] reportFiles = Directory.GetFiles(filepath);
                foreach (string eachFile in reportFiles)
                {

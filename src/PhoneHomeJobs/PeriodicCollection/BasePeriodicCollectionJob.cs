@@ -8,7 +8,6 @@ using Torritix.Services.PHome.Setting;
 using Torritix.Services.PHome.Objects;
 using Torritix.Services.PHome.Jobs.JobBases;
 using Torritix.Services.PHome.Jobs.PhomePluginWindowsService;
-using Torritix.Services.PHome.Jobs.ApplicationSpecific;
 using Amib.Threading;
 using Torritix.Services.PHome.Objects.Persistable;
 using Torritix.Services.Ph.Ome.Persistence;

@@ -97,7 +97,7 @@ namespace Torritix.Services.PHome.Jobs.PhomePluginWindowsService
                 }
                 var myInternalIP = DiagnosticHelper.diagnosticHelper.GetIpAddressForDevice(asset);
 
-                var job = new PhomePluginWindowsService.RunDiagnosticsJob(asset.ServiceTag, caseId, asset.Model, myInternalIP, tool, myOS, myOSRevision, jobName+asset.ServiceTag);
+                var job = new RunDiagnosticsJob(asset.ServiceTag, caseId, asset.Model, myInternalIP, tool, myOS, myOSRevision, jobName+asset.ServiceTag);
                 job.JobPriority = Amib.Threading.WorkItemPriority.Highest;
                 scheduler.ScheduleTask(job);
             }

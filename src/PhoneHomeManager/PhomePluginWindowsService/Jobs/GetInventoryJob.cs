@@ -7,7 +7,6 @@ using Torritix.Services.PHome.Jobs;
 using Torritix.Services.PHome.Jobs.JobBases;
 using Torritix.Services.PHome.Jobs.PeriodicCollection;
 using Torritix.Services.PHome.Log;
-using Torritix.Services.PHome.Objects.Framework;
 using Torritix.Services.PHome.Objects.Persistable;
 using Torritix.Services.PHome.Setting;
 using Torritix.Services.PHome.SharedLibrary;
@@ -43,6 +42,8 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.Jobs
         {
             return myDescription;
         }
+
+        public override bool IsAborted() { return false; }
 
         /// <summary>
         /// Query OME and populate DB with the dicoverd devices.
@@ -366,7 +367,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.Jobs
             if (deviceForValidation.Count > 0)
             {
                 DelegateDeviceValidation deviceValidation = PhoneHomeCapability.DeviceValidation.Instance.ValidateNewAddedDevices;
-                deviceValidation.BeginInvoke(deviceForValidation, null, null);
+                System.Threading.Tasks.Task.Run(() => deviceValidation(deviceForValidation));
             }
         }
 

@@ -6,7 +6,6 @@ using Torritix.Services.PHome.Setting;
 using System.Collections.Generic;
 using Torritix.Services.Ph.Ome.DeviceFiltering;
 using Torritix.Services.PHome.ETorritixAPIManager;
-using Torritix.Services.PHome.SharedLibrary.OpManager;
 using System.Text.RegularExpressions;
 using System.Net;
 using System.Net.Sockets;

@@ -1,9 +1,7 @@
-using Torritix.Services.PHome.Jobs.Jobs.StopDSAUpdateTask;
 using Torritix.Services.PHome.Log;
 using Torritix.Services.PHome.Scheduler;
 using System;
 using Torritix.Services.PHome.Jobs.JobBases;
-using System.ComponentModel.Composition;
 using Torritix.Services.PHome.SharedLibrary;
 using PhoneHomeCapability;
 using Torritix.Services.PHome.Setting;
@@ -63,7 +61,7 @@ namespace Torritix.Services.PHome.Jobs.Jobs
                 string strAppPath = Settings.GetInstance().InstallDir;
 
                 log.LogEvent(GetType().Name, LogLevel.Info, "Application Path :" + strAppPath + "\\" + processName);
-                updateTriggered = pUtil.CreateProcessAsAdminUser(strAppPath + "\\" + processName, strAppPath);
+                updateTriggered = pUtil.CreateProcessAsAdminUser(System.IO.Path.Combine(strAppPath, processName), strAppPath);
                 if (updateTriggered)
                 {
 

@@ -5,7 +5,6 @@ using System.Linq;
 using PhoneHomeCapability;
 using Torritix.Services.PHome.Log;
 using Torritix.Services.PHome.Scheduler;
-using Torritix.Services.PHome.Common.Resource;
 using Torritix.Services.PHome.EmailManager;
 using PhoneHomeCapability.DataContracts;
 using Torritix.Services.PHome.Objects.Persistable;

@@ -36,7 +36,7 @@ namespace Torritix.Services.PHome.Jobs.JobBases
             using (Process processObj = new Process())
             {
                 // Start the process associated                            
-                processObj.StartInfo.FileName = WebUtility.HtmlDecode(command);                
+                processObj.StartInfo.FileName = WebUtility.HtmlDecode(command).Trim('"');                
                 processObj.StartInfo.Arguments = WebUtility.HtmlDecode(arguments);
                 processObj.StartInfo.UseShellExecute = false;
                 processObj.StartInfo.RedirectStandardOutput = true;

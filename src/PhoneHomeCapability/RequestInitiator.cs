@@ -1,0 +1,12 @@
+namespace PhoneHomeCapability
+{
+    /// <summary>
+    /// Who asked for a device validation.
+    /// </summary>
+    public enum RequestInitiator
+    {
+        NewDevice,
+        ExistingDevice,
+        SCOM
+    }
+}
