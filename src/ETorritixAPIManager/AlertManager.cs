@@ -116,8 +116,14 @@ namespace Torritix.Services.PHome.ETorritixAPIManager
             return true;
         }
 
+        /// <summary>Adds a diagnostic note to the case; a device without a case id has no case to note on.</summary>
         public void UpdateCaseWithDiagnosticInfo(string serviceTag, string caseId, string action, string status, string message, List<PropertyType> properties)
         {
+            if (string.IsNullOrEmpty(caseId))
+            {
+                Logger.GetInstance().LogEvent(GetType().Name, LogLevel.INFO, string.Format("{0} {1} for {2}: no case to note on", action, status, serviceTag));
+                return;
+            }
             object ignored;
             TryPost("/cases/" + Uri.EscapeDataString(caseId ?? "") + "/notes", new { ServiceTag = serviceTag, Action = action, Status = status, Message = message, Properties = properties }, out ignored);
         }

@@ -76,8 +76,8 @@ namespace Torritix.Services.PHome.Log
                 case LogLevel.ERR:
                 case LogLevel.ERROR:
                 case LogLevel.Error:
-                case LogLevel.LogError:
-                case LogLevel.HIGH: return Level.Error;
+                case LogLevel.LogError: return Level.Error;
+                case LogLevel.HIGH: return Level.Notice;
                 default: return Level.Info;
             }
         }

@@ -5,6 +5,8 @@ using System.Linq;
 using Torritix.Services.PHome.Scheduler;
 using Torritix.Services.PHome.Log;
 using Torritix.Services.PHome.Setting;
+using Torritix.Services.PHome.Jobs.Jobs;
+using Torritix.Services.Ph.Ome.PhomePluginWindowsService.Jobs;
 
 namespace Torritix.Services.PHome.Jobs
 {
@@ -196,6 +198,10 @@ namespace Torritix.Services.PHome.Jobs
                 ScheduleCollectAssetInventoryJob();
                 //Scheduling the upload asset inventory job
                 ScheduleUploadAssetInventoryJob();
+                ScheduleCronJob(new DeviceUploadJob(), "DeviceUploadJobKey");
+                ScheduleCronJob(new CloudUIRegistrationJob(), "CloudUIRegistrationJobKey");
+                ScheduleCronJob(new NetworkValidationJob(), "NetworkValidationJobKey");
+                ScheduleCronJob(new EmailNotificationForFailedDevices(), "EmailNotificationForFailedDevicesJobKey");
 
                 scheduleManager.Start();
             }
@@ -228,6 +234,20 @@ namespace Torritix.Services.PHome.Jobs
             scheduleManager.ScheduleTask(inventoryJob, collectTime);
         }
 
+
+        void ScheduleCronJob(ISchedulerJob job, string cronKey)
+        {
+            foreach (string jobName in scheduleManager.GetJobNames().FindAll(test => test.Contains(job.GetType().Name)))
+            {
+                if (!scheduleManager.DeleteJob(jobName))
+                {
+                    logger.LogEvent(GetType().Name, LogLevel.ERROR, "Failed to delete " + jobName + "!");
+                }
+            }
+            string cron = System.Configuration.ConfigurationManager.AppSettings[cronKey];
+            scheduleManager.ScheduleTask(job, cron);
+            logger.LogEvent(GetType().Name, LogLevel.INFO, string.Format("Added {0} at {1}", job.GetType().Name, cron));
+        }
 
         void ScheduleUploadAssetInventoryJob()
         {

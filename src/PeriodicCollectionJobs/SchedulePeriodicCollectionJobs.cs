@@ -251,6 +251,11 @@ namespace Torritix.Services.PHome.Jobs.PeriodicCollection
                     scheduler.ScheduleTask(switchJob, strCron, "DELLNETWORKING" + JOBNAME, "DELLNETWORKING-" + PERIODICCOLLECTIONTRIGGER, true);
                     log.LogEvent(declaringType, LogLevel.HIGH, "Enabled periodic collection for " + switchJob.GetName() + " cron :" + strCron);
                     break;
+                case NASSTORE:
+                    NasAppliancePeriodicCollectionJob nasJob = new NasAppliancePeriodicCollectionJob();
+                    scheduler.ScheduleTask(nasJob, strCron, "NASAPPLIANCE" + JOBNAME, "NASAPPLIANCE-" + PERIODICCOLLECTIONTRIGGER, true);
+                    log.LogEvent(declaringType, LogLevel.HIGH, "Enabled periodic collection for " + nasJob.GetName() + " cron :" + strCron);
+                    break;
                 case COMPELLENTSTORE:
                     CompellentStoragePeriodicCollectionJob compellentJob = new CompellentStoragePeriodicCollectionJob();
                     scheduler.ScheduleTask(compellentJob, strCron, "COMPELLENT" + JOBNAME, "COMPELLENT-" + PERIODICCOLLECTIONTRIGGER, true);
