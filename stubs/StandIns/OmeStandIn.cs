@@ -45,7 +45,7 @@ namespace PhomeStandIns
                     JsonNode device = devices.FirstOrDefault(d => (string)d["deviceId"] == parts[1]);
                     if (device == null)
                     {
-                        throw new StandInException(404, "No device " + parts[1]);
+                        return parts.Length > 2 && parts[2].EndsWith("ip") ? JsonValue.Create("") : new JsonArray();
                     }
                     switch (parts.Length > 2 ? parts[2] : "")
                     {
