@@ -19,10 +19,10 @@ namespace PhomeService.Tests
         public void CleanBasicWarrantyCaseJobResetsOnlyOldCaselessBasicRows()
         {
             DateTime old = DateTime.Now.AddDays(-40);
-            myPm.Update(new AssetOverview { ServiceTag = "CBW0001", WarrantyStatus = "Basic", CaseId = "", LastTimeCaseOverviewUpdated = old, CaseStatus = "NO_CASE" });
-            myPm.Update(new AssetOverview { ServiceTag = "CBW0002", WarrantyStatus = "Basic", CaseId = "77", LastTimeCaseOverviewUpdated = old });
-            myPm.Update(new AssetOverview { ServiceTag = "CBW0003", WarrantyStatus = "Basic", CaseId = "", LastTimeCaseOverviewUpdated = DateTime.Now.AddDays(-2) });
-            myPm.Update(new AssetOverview { ServiceTag = "CBW0004", WarrantyStatus = "VALID", CaseId = "", LastTimeCaseOverviewUpdated = old });
+            myPm.Update(new AssetOverview { DeviceType = "Server", Model = "PowerEdge R720", ServiceTag = "CBW0001", WarrantyStatus = "Basic", CaseId = "", LastTimeCaseOverviewUpdated = old, CaseStatus = "NO_CASE" });
+            myPm.Update(new AssetOverview { DeviceType = "Server", Model = "PowerEdge R720", ServiceTag = "CBW0002", WarrantyStatus = "Basic", CaseId = "77", LastTimeCaseOverviewUpdated = old });
+            myPm.Update(new AssetOverview { DeviceType = "Server", Model = "PowerEdge R720", ServiceTag = "CBW0003", WarrantyStatus = "Basic", CaseId = "", LastTimeCaseOverviewUpdated = DateTime.Now.AddDays(-2) });
+            myPm.Update(new AssetOverview { DeviceType = "Server", Model = "PowerEdge R720", ServiceTag = "CBW0004", WarrantyStatus = "VALID", CaseId = "", LastTimeCaseOverviewUpdated = old });
 
             new CleanBasicWarrantyCaseJob().Execute();
 
@@ -36,7 +36,7 @@ namespace PhomeService.Tests
         [Fact]
         public void UpdateInsertsThenUpdatesTheSameRowAndServiceTagIsUnique()
         {
-            AssetOverview overview = new AssetOverview { ServiceTag = "UPD0001", Model = "PowerEdge R630" };
+            AssetOverview overview = new AssetOverview { DeviceType = "Server", ServiceTag = "UPD0001", Model = "PowerEdge R630" };
             myPm.Update(overview);
             AssetOverview stored = myPm.GetAssetOverviewForServiceTag("UPD0001");
             stored.Model = "PowerEdge R640";
@@ -44,7 +44,7 @@ namespace PhomeService.Tests
 
             Assert.Equal(1, myPm.Get<AssetOverview>().Count(o => o.ServiceTag == "UPD0001"));
             Assert.Equal("PowerEdge R640", myPm.GetAssetOverviewForServiceTag("UPD0001").Model);
-            Exception ex = Assert.ThrowsAny<DbUpdateException>(() => myPm.Update(new AssetOverview { ServiceTag = "UPD0001" }));
+            Exception ex = Assert.ThrowsAny<DbUpdateException>(() => myPm.Update(new AssetOverview { DeviceType = "Server", ServiceTag = "UPD0001" }));
             Assert.Contains("constraint", ex.InnerException.Message);
         }
 
@@ -99,7 +99,7 @@ namespace PhomeService.Tests
         [Fact]
         public void DatabaseKeepsItsRowsWhenReopened()
         {
-            myPm.Update(new AssetOverview { ServiceTag = "KEEP001" });
+            myPm.Update(new AssetOverview { DeviceType = "Server", Model = "PowerEdge R720", ServiceTag = "KEEP001" });
 
             using (PhomeDbContext reopened = new PhomeDbContext(System.IO.Path.GetFullPath("phome.db")))
             {

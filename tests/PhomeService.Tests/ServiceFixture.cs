@@ -125,6 +125,15 @@ namespace PhomeService.Tests
         public void Dispose()
         {
             Server.Dispose();
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            try
+            {
+                Directory.Delete(DataDir, true);
+            }
+            catch (IOException)
+            {
+                // a background job may still write its log; the temp folder is cleaned by the system
+            }
         }
     }
 

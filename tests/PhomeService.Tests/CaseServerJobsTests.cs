@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+using Torritix.Services.PHome.ETorritixAPIManager;
+using Torritix.Services.PHome.Jobs;
+using Torritix.Services.PHome.Objects.Persistable;
+using Torritix.Services.PHome.Scheduler;
+using Torritix.Services.PHome.Setting;
+using Torritix.Services.Ph.Ome.ConnectorManager;
+using Torritix.Services.Ph.Ome.Persistence;
+using Torritix.Services.Ph.Ome.PhomePluginWindowsService.Jobs;
+using Xunit;
+
+namespace PhomeService.Tests
+{
+    [Collection("Service")]
+    public class CaseServerJobsTests
+    {
+        private readonly ServiceFixture myFixture;
+        private readonly PersistenceManager myPm = PersistenceManager.GetInstance();
+
+        public CaseServerJobsTests(ServiceFixture fixture)
+        {
+            myFixture = fixture;
+        }
+
+        private static object Alert(int id, string tag, string model, string os, string oid, int trap, int type)
+        {
+            return new { alertId = id, dateTime = DateTime.Now.ToString("s"), deviceId = "d" + tag, device = "10.2.0." + id, serviceTag = tag, ipAddress = "10.2.0." + id, model, os, deviceTypeId = type, deviceType = type, isIDrac = false,
+                enterpriseOID = oid, specificOID = trap, message = "Fan 1 failed", severity = "Critical" };
+        }
+
+        /// <summary>Opens a case on the case server stand-in the way an alert does.</summary>
+        private void OpenCase(string serviceTag)
+        {
+            myFixture.Server.CaseServer.Handle("POST", "/alerts", new JsonArray(new JsonObject { ["ServiceTag"] = serviceTag, ["DeviceModel"] = "PowerEdge R720", ["EventId"] = "1", ["Message"] = "test" }).ToJsonString());
+        }
+
+        [Fact]
+        public void OmeQueryJobSendsNewAlertsAndStoresCasesAndWarranty()
+        {
+            Settings settings = Settings.GetInstance();
+            settings.LastAlertReadTime = DateTime.Now.ToString();
+            settings.LastAlertID = 100;
+            ScheduleManager.GetInstance().Start();
+            myFixture.WriteData(new
+            {
+                alerts = new[]
+                {
+                    Alert(99, "OMQ0099", "PowerEdge R730", "Windows Server 2016", "1.3.6.1.4.1.674.10892.1", 1104, 1),
+                    Alert(101, "OMQ0101", "PowerEdge R730", "Windows Server 2016", "1.3.6.1.4.1.674.10892.1", 1104, 1),
+                    Alert(102, "OMQ0102", "EqualLogic PS6210", "", "1.3.6.1.4.1.12740", 1, 5),
+                    Alert(103, "OMQ0103", "PowerEdge R730", "Windows Server 2016", "1.3.6.1.4.1.674.10892.1", 7, 1)
+                },
+                warranties = new { OMQ0101 = "WARRANTY_NOT_ENTITLED", OMQ0102 = "WARRANTY_ACTIVE" }
+            });
+
+            new OMEQueryJob().Execute();
+
+            Assert.Equal(103, settings.LastAlertID);
+            Assert.Null(myPm.GetAssetOverviewForServiceTag("OMQ0099"));
+            Assert.Null(myPm.GetAssetOverviewForServiceTag("OMQ0103"));
+            Assert.Equal("WINDOWS", myPm.GetAssetForServiceTag("OMQ0101").DeviceModel.Name);
+            Assert.Equal("NOTENTITLED", myPm.GetAssetOverviewForServiceTag("OMQ0101").WarrantyStatus);
+            AssetOverview array = myPm.GetAssetOverviewForServiceTag("OMQ0102");
+            Assert.Equal("VALID", array.WarrantyStatus);
+            Assert.Equal("FOUND_CASE", array.CaseStatus);
+            Assert.Equal(array.CaseId, (string)myFixture.Server.CaseServer.Cases.Single(c => (string)c["ServiceTag"] == "OMQ0102")["CaseId"]);
+            Assert.True(myPm.Get<AlertHistory>().Count >= 2);
+            // not entitled: diagnostics only; without credentials the run ends as a failed collection
+            Assert.True(ServiceFixture.WaitFor(() => myPm.GetAssetOverviewForServiceTag("OMQ0101").DiagnosticStatus == "failedCollection"));
+        }
+
+        [Theory]
+        [InlineData(false, 0, 1, MaintenanceModeAction.UPDATE_HISTORY, -1)]
+        [InlineData(false, 1, 3, MaintenanceModeAction.RECEIVE_START, 1)]
+        [InlineData(true, 2, 2, MaintenanceModeAction.RECEIVE_REINFORCE, 0)]
+        [InlineData(true, 0, 2, MaintenanceModeAction.RECEIVE_END, 2)]
+        public void EventStormTransitions(bool inStorm, int history, int newAlerts, MaintenanceModeAction expected, int expectedSent)
+        {
+            Settings settings = Settings.GetInstance();
+            settings.SetValue("EventStormEventCount", "4");
+            myPm.DeleteAllAlertHistories();
+            myPm.UpdateAlertHistories(Enumerable.Range(0, history).Select(i => new AlertHistory { FireTime = DateTime.Now.AddMinutes(-1) }).ToList());
+            myPm.UpdateAlertHistories(new List<AlertHistory> { new AlertHistory { FireTime = DateTime.Now.AddHours(-5) } });
+            AlertManager.InEventStormMaintenanceMode = inStorm;
+            List<PhoneHomeAlertsResult> alerts = Enumerable.Range(1, newAlerts).Select(i => new PhoneHomeAlertsResult { AlertId = i, ServiceTag = "STORM01" }).ToList();
+            List<PhoneHomeAlertsResult> send = null;
+            try
+            {
+                Assert.Equal(expected, AlertManager.DetermineMaintenanceModeAction(alerts, ref send));
+                Assert.Equal(expectedSent, send == null ? -1 : send.Count);
+                Assert.Equal(inStorm, AlertManager.InMaintenanceMode);
+            }
+            finally
+            {
+                AlertManager.InEventStormMaintenanceMode = false;
+                settings.SetValue("EventStormEventCount", "50");
+                myPm.DeleteAllAlertHistories();
+            }
+        }
+
+        [Fact]
+        public void CasePreFetchJobStoresOpenCasesAndCaseQueryJobClearsClosedOnes()
+        {
+            ServiceFixture.AddAsset("CAS0001", "PowerEdge R720", "Windows", "WINDOWS", "Server", "DSET", "10.3.0.1");
+            myFixture.WriteData(new { warranties = new { CAS0001 = "WARRANTY_ACTIVE" } });
+            OpenCase("CAS0001");
+            Asset stale = ServiceFixture.AddAsset("CAS0002", "PowerEdge R720", "Windows", "WINDOWS", "Server", "DSET", "10.3.0.2");
+            stale.AssetOverview.CaseId = "999";
+            stale.AssetOverview.CaseOverviewCaseStatus = "Open";
+            stale.AssetOverview.LastTimeCaseOverviewUpdated = DateTime.Now.AddDays(-3);
+            myPm.Update(stale.AssetOverview);
+
+            new CasePreFetchJob().Execute();
+
+            AssetOverview withCase = myPm.GetAssetOverviewForServiceTag("CAS0001");
+            Assert.Equal("CASE_OPEN", withCase.CaseStatus);
+            Assert.Equal("Open", withCase.CaseOverviewCaseStatus);
+            Assert.False(string.IsNullOrEmpty(withCase.CaseId));
+            Assert.False(Settings.GetInstance().IsPreFetching);
+
+            stale = myPm.GetAssetForServiceTag("CAS0002");
+            stale.AssetOverview.CaseId = "999";
+            stale.AssetOverview.CaseOverviewCaseStatus = "Open";
+            stale.AssetOverview.LastTimeCaseOverviewUpdated = DateTime.Now.AddDays(-3);
+            myPm.Update(stale.AssetOverview);
+
+            new CaseQueryJob().Execute();
+
+            Assert.Equal("NO_OPEN_CASE_FOUND", myPm.GetAssetOverviewForServiceTag("CAS0002").CaseStatus);
+            Assert.Equal("", myPm.GetAssetOverviewForServiceTag("CAS0002").CaseId);
+        }
+
+        [Fact]
+        public void DeviceUploadJobUploadsTheDevicesAndCloudUiRegistrationIsRecorded()
+        {
+            ServiceFixture.AddAsset("UPL0001", "PowerEdge R720", "Windows", "WINDOWS", "Server", "DSET", "10.4.0.1");
+
+            new DeviceUploadJob().Execute();
+            new CloudUIRegistrationJob().Execute();
+
+            Assert.NotNull(myPm.GetAssetOverviewForServiceTag("UPL0001").LastUploadTime);
+            Assert.Contains(myFixture.Server.CaseServer.Handle("GET", "/devices", "").AsArray(), d => (string)d["ServiceTag"] == "UPL0001");
+            Assert.Contains(myFixture.Server.CaseServer.Handle("GET", "/cloud-ui/registrations", "").AsArray(), r => (string)r["ClientId"] == Settings.GetInstance().ID);
+        }
+    }
+}
