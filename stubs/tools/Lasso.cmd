@@ -7,7 +7,9 @@
 # "Collections packaged into <folder>results" and "Return Code: <n> ". Windows paths are read the
 # way Windows does (\ separates folders). Validation (-VALIDATE, report folder -RD): exit 0 when a
 # password arrives; exit 2 (authentication failed) when a user or password is expected and none arrives.
-ip=""; type=""; name=""; folder=""; user=""; validate=""; wantpw=""; options="$*"
+# EqualLogic, Compellent and NAS appliances are read over SNMP: without a community string (-CS)
+# that part fails and the run ends with the warning code 221 (one-time SNMP error).
+ip=""; type=""; name=""; folder=""; user=""; validate=""; wantpw=""; community=""; options="$*"
 while [ $# -gt 0 ]; do
   case "$1" in
     -IP) ip="$2"; shift ;;
@@ -15,6 +17,7 @@ while [ $# -gt 0 ]; do
     -ON) name="$2"; shift ;;
     -OP|-RD) folder=$(printf '%s' "$2" | tr '\\' '/'); shift ;;
     -UN) user="$2"; wantpw=1; shift ;;
+    -CS) case "$2" in -*) ;; *) community="$2"; shift ;; esac ;;
     -PD|-EP) wantpw=1 ;;
     -VALIDATE) validate=1; wantpw=1 ;;
   esac
@@ -29,10 +32,18 @@ if [ -n "$wantpw" ] && [ -z "$password" ]; then
   echo "Return Code: 2 "
   exit 2
 fi
+code=0
+case "$type" in
+  *[Ee]qual[Ll]ogic*|*EQUALLOGIC*|*[Cc]ompellent*|*COMPELLENT*|*NAS[Aa]ppliance*|*NASAPPLIANCE*)
+    if [ -z "$community" ]; then
+      echo "SNMP collection of $ip failed: no community string"
+      code=221
+    fi ;;
+esac
 if [ -n "$validate" ]; then
   echo "Credentials of $type $ip validated"
-  echo "Return Code: 0 "
-  exit 0
+  echo "Return Code: $code "
+  exit $code
 fi
 if [ -z "$name" ] || [ -z "$folder" ]; then
   echo "Output name (-ON) and folder (-OP) are required" >&2
@@ -56,5 +67,5 @@ cp "$results/$name.zip" "$results/$name.zip.gpg"
 cp "$results/$name.zip" "$results/${name}_Output.xml.gpg"
 rm -rf "$work"
 echo "Collections packaged into $folder/results"
-echo "Return Code: 0 "
-exit 0
+echo "Return Code: $code "
+exit $code

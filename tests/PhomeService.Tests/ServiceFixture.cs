@@ -55,7 +55,10 @@ namespace PhomeService.Tests
             settings.SetValue("CheckOmeeTorritix", url + "/ome/ping");
             settings.SetValue("DSETVersion", "4.0");
             settings.SetValue("LassoVersion", "4.0");
-            Directory.CreateDirectory(settings.ReportsDir + "PhoneHome");
+            foreach (string folder in new[] { "PhoneHome", "Dset", "Lasso/results" })
+            {
+                Directory.CreateDirectory(settings.ReportsDir + folder);
+            }
         }
 
         private static void CopyExecutable(string from, string to)

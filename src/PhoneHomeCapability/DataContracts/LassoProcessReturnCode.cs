@@ -11,7 +11,7 @@ namespace PhoneHomeCapability.DataContracts
         WARNING_AuthenticationFailed = 703,
         WARNING_ICMPPingFailed = 708,
         WARNING_ConnectionTimedOut = 705,
-        WARNING_DatatypeNotSupportedForMetadata = 221,
-        WARNING_OnetimeSnmpError = 297
+        WARNING_DatatypeNotSupportedForMetadata = 297,
+        WARNING_OnetimeSnmpError = 221
     }
 }
