@@ -66,9 +66,10 @@ namespace Torritix.Services.PHome.EmailManager
             }
             try
             {
-                using (MailMessage message = new MailMessage(ConfigurationManager.AppSettings["SmtpFrom"], string.Join(",", recipients), subject, body.ToString()))
+                using (MailMessage message = new MailMessage(ConfigurationManager.AppSettings["SmtpFrom"], string.Join(",", recipients), subject, body.ToString().Replace("\n", "\r\n")))
                 using (SmtpClient client = CreateClient())
                 {
+                    message.BodyTransferEncoding = System.Net.Mime.TransferEncoding.SevenBit;
                     client.Send(message);
                 }
                 Logger.GetInstance().LogEvent(GetType().Name, LogLevel.INFO, "Sent the " + template + " mail to " + string.Join(",", recipients));

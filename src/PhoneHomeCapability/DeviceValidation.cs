@@ -59,7 +59,8 @@ namespace PhoneHomeCapability
             property.DeviceUserName = credentials.userName;
             property.DevicePassword = credentials.password;
             property.EnablePwdOrCommunityString = string.IsNullOrEmpty(credentials.enablePassword) ? credentials.communityString : credentials.enablePassword;
-            property.Credential = string.IsNullOrEmpty(credentials.userName) ? null : new Credential { UserName = credentials.userName, Password = credentials.password };
+            property.Credential = asset.Credentials != null && !string.IsNullOrEmpty(asset.Credentials.UserName) ? asset.Credentials
+                : string.IsNullOrEmpty(credentials.userName) ? null : new Credential { UserName = credentials.userName, Password = credentials.password };
         }
 
         /// <summary>

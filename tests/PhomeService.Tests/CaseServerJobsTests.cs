@@ -40,6 +40,9 @@ namespace PhomeService.Tests
         [Fact]
         public void OmeQueryJobSendsNewAlertsAndStoresCasesAndWarranty()
         {
+            // known devices: their validation does not run concurrently with the job
+            ServiceFixture.AddAsset("OMQ0101", "PowerEdge R730", "Windows Server 2016", "WINDOWS", "Server", "DSET", "10.2.0.101");
+            ServiceFixture.AddAsset("OMQ0102", "EqualLogic PS6210", "", "EQUALLOGIC", "Storage", "LASSO", "10.2.0.102");
             Settings settings = Settings.GetInstance();
             settings.LastAlertReadTime = DateTime.Now.ToString();
             settings.LastAlertID = 100;
@@ -51,23 +54,24 @@ namespace PhomeService.Tests
                     Alert(99, "OMQ0099", "PowerEdge R730", "Windows Server 2016", "1.3.6.1.4.1.674.10892.1", 1104, 1),
                     Alert(101, "OMQ0101", "PowerEdge R730", "Windows Server 2016", "1.3.6.1.4.1.674.10892.1", 1104, 1),
                     Alert(102, "OMQ0102", "EqualLogic PS6210", "", "1.3.6.1.4.1.12740", 1, 5),
-                    Alert(103, "OMQ0103", "PowerEdge R730", "Windows Server 2016", "1.3.6.1.4.1.674.10892.1", 7, 1)
+                    Alert(103, "OMQ0103", "PowerEdge R730", "Windows Server 2016", "1.3.6.1.4.1.674.10892.1", 7, 1),
+                    Alert(104, "OMQ0104", "PowerEdge R640", "Red Hat Enterprise Linux 8", "1.3.6.1.4.1.674.10892.1", 1354, 1)
                 },
-                warranties = new { OMQ0101 = "WARRANTY_NOT_ENTITLED", OMQ0102 = "WARRANTY_ACTIVE" }
+                warranties = new { OMQ0101 = "WARRANTY_NOT_ENTITLED", OMQ0102 = "WARRANTY_ACTIVE", OMQ0104 = "WARRANTY_ACTIVE" }
             });
 
             new OMEQueryJob().Execute();
 
-            Assert.Equal(103, settings.LastAlertID);
+            Assert.Equal(104, settings.LastAlertID);
             Assert.Null(myPm.GetAssetOverviewForServiceTag("OMQ0099"));
             Assert.Null(myPm.GetAssetOverviewForServiceTag("OMQ0103"));
-            Assert.Equal("WINDOWS", myPm.GetAssetForServiceTag("OMQ0101").DeviceModel.Name);
+            Assert.Equal("LINUX", myPm.GetAssetForServiceTag("OMQ0104").DeviceModel.Name);
             Assert.Equal("NOTENTITLED", myPm.GetAssetOverviewForServiceTag("OMQ0101").WarrantyStatus);
             AssetOverview array = myPm.GetAssetOverviewForServiceTag("OMQ0102");
             Assert.Equal("VALID", array.WarrantyStatus);
             Assert.Equal("FOUND_CASE", array.CaseStatus);
             Assert.Equal(array.CaseId, (string)myFixture.Server.CaseServer.Cases.Single(c => (string)c["ServiceTag"] == "OMQ0102")["CaseId"]);
-            Assert.True(myPm.Get<AlertHistory>().Count >= 2);
+            Assert.True(myPm.Get<AlertHistory>().Count >= 3);
             // not entitled: diagnostics only; without credentials the run ends as a failed collection
             Assert.True(ServiceFixture.WaitFor(() => myPm.GetAssetOverviewForServiceTag("OMQ0101").DiagnosticStatus == "failedCollection"));
         }
