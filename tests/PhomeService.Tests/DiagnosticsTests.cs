@@ -15,6 +15,28 @@ namespace PhomeService.Tests
     [Collection("Service")]
     public class DiagnosticsTests
     {
+        /// <summary>A diagnostic that holds its pool thread until released.</summary>
+        private class HeldDiagnostic : Torritix.Services.PHome.Jobs.JobBases.ProcessExceuctionJobBase
+        {
+            public static readonly System.Threading.ManualResetEvent Release = new System.Threading.ManualResetEvent(false);
+
+            public HeldDiagnostic(string serviceTag)
+            {
+                myServiceTag = serviceTag;
+            }
+
+            public override string GetName() { return "HeldDiagnostic"; }
+            public override string GetDescription() { return "holds a pool thread"; }
+            public override void Execute() { }
+            public override bool IsAborted() { return false; }
+
+            public override object QueuedExecution(object state)
+            {
+                Release.WaitOne();
+                return null;
+            }
+        }
+
         private readonly ServiceFixture myFixture;
         private readonly PersistenceManager myPm = PersistenceManager.GetInstance();
 
@@ -86,6 +108,29 @@ namespace PhomeService.Tests
 
             Assert.True(ServiceFixture.WaitFor(() => Directory.GetFiles(Settings.GetInstance().ReportsDir + "Lasso/results", "Lasso_Report_for[10.5.0.3_SvcTag_DIA0003_*.zip").Length == 1));
             Assert.DoesNotContain(myPm.GetPendingDiagnosticQueue("LASSO", (int)DiagnosticTask.AUTO), p => p.ServiceTag == "DIA0003");
+        }
+
+        [Fact]
+        public void DiagnosticsStillQueuedAreSavedAtStop()
+        {
+            HeldDiagnostic.Release.Reset();
+            try
+            {
+                for (int i = 0; i < 7; i++)
+                {
+                    DiagnosticThreadPoolManager.Instance.ExecuteTask(new HeldDiagnostic("HELD00" + i), DiagnosticTool.DSET, PendingQueue.AUTO_QUEUE);
+                }
+                System.Threading.Thread.Sleep(500);
+
+                DiagnosticThreadPoolManager.Instance.SavePendingDiagnosticsList();
+
+                Assert.Equal(new[] { "HELD005", "HELD006" }, myPm.GetPendingDiagnosticQueue("DSET", (int)DiagnosticTask.AUTO)
+                    .Select(p => p.ServiceTag).Where(t => t.StartsWith("HELD")).OrderBy(t => t));
+            }
+            finally
+            {
+                HeldDiagnostic.Release.Set();
+            }
         }
 
         [Fact]
