@@ -13,7 +13,7 @@ namespace Torritix.Services.Ph.Ome.ConnectorManager
     public class OmeRestConnector : IConnector
     {
         private static readonly HttpClient myClient = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
-        internal static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, NumberHandling = JsonNumberHandling.AllowReadingFromString };
+        private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, NumberHandling = JsonNumberHandling.AllowReadingFromString };
         private readonly string myBaseUrl;
 
         public OmeRestConnector(string baseUrl)

@@ -190,7 +190,7 @@ namespace Torritix.Services.Ph.Ome.Persistence
             return name == null ? null : FindDevicModelByName(name);
         }
 
-        public static string DeviceModelNameFor(string os, AssetOverview overview, bool idracOnly, DeviceType deviceType)
+        private static string DeviceModelNameFor(string os, AssetOverview overview, bool idracOnly, DeviceType deviceType)
         {
             string osText = (os ?? "").ToLowerInvariant();
             string model = (overview.Model ?? "").ToLowerInvariant();
