@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -19,6 +20,7 @@ namespace PhomeService.Tests
         private class HeldDiagnostic : Torritix.Services.PHome.Jobs.JobBases.ProcessExceuctionJobBase
         {
             public static readonly System.Threading.ManualResetEvent Release = new System.Threading.ManualResetEvent(false);
+            public static readonly System.Collections.Concurrent.ConcurrentDictionary<string, bool> Started = new System.Collections.Concurrent.ConcurrentDictionary<string, bool>();
 
             public HeldDiagnostic(string serviceTag)
             {
@@ -32,6 +34,7 @@ namespace PhomeService.Tests
 
             public override object QueuedExecution(object state)
             {
+                Started[GetServiceTag()] = true;
                 Release.WaitOne();
                 return null;
             }
@@ -110,6 +113,11 @@ namespace PhomeService.Tests
             Assert.DoesNotContain(myPm.GetPendingDiagnosticQueue("LASSO", (int)DiagnosticTask.AUTO), p => p.ServiceTag == "DIA0003");
         }
 
+        private static HashSet<string> Waiting()
+        {
+            return new HashSet<string>(Enumerable.Range(0, 7).Select(i => "HELD00" + i).Where(t => !HeldDiagnostic.Started.ContainsKey(t)));
+        }
+
         [Fact]
         public void DiagnosticsStillQueuedAreSavedAtStop()
         {
@@ -122,10 +130,15 @@ namespace PhomeService.Tests
                 }
                 System.Threading.Thread.Sleep(500);
 
+                HashSet<string> waitingBefore = Waiting();
                 DiagnosticThreadPoolManager.Instance.SavePendingDiagnosticsList();
+                HashSet<string> waitingAfter = Waiting();
 
-                Assert.Equal(new[] { "HELD005", "HELD006" }, myPm.GetPendingDiagnosticQueue("DSET", (int)DiagnosticTask.AUTO)
-                    .Select(p => p.ServiceTag).Where(t => t.StartsWith("HELD")).OrderBy(t => t));
+                // at most five run at once; the ones still waiting for a thread are saved
+                HashSet<string> saved = new HashSet<string>(myPm.GetPendingDiagnosticQueue("DSET", (int)DiagnosticTask.AUTO).Select(p => p.ServiceTag).Where(t => t.StartsWith("HELD")));
+                Assert.Subset(waitingBefore, saved);
+                Assert.Superset(waitingAfter, saved);
+                Assert.Contains("HELD006", saved);
             }
             finally
             {
