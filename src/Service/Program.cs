@@ -86,6 +86,11 @@ namespace Torritix.Services.PHome.Service
             }
         }
 
+        private static string PeriodicCollectionJobs()
+        {
+            return string.Join(", ", ScheduleManager.GetInstance().GetJobNames().FindAll(n => n.Contains("PeriodicCollectionJob")));
+        }
+
         private static void ReadRequests()
         {
             string line;
@@ -112,11 +117,11 @@ namespace Torritix.Services.PHome.Service
                 case "scheduled-collection":
                     if (words.Length < 2 || (words[1] != "on" && words[1] != "off")) break;
                     service.EnableScheduledCollection(words[1] == "on");
-                    return "Scheduled collection " + words[1] + "; jobs: " + string.Join(", ", ScheduleManager.GetInstance().GetJobNames().FindAll(n => n.Contains("PeriodicCollectionJob")));
+                    return "Scheduled collection " + words[1] + "; jobs: " + PeriodicCollectionJobs();
                 case "collection-schedule":
                     if (words.Length < 2) break;
                     return service.SetCollectionSchedule(words[1], words.Length > 2 ? words[2] : "")
-                        ? "Schedule of " + words[1] + " set; jobs: " + string.Join(", ", ScheduleManager.GetInstance().GetJobNames().FindAll(n => n.Contains("PeriodicCollectionJob")))
+                        ? "Schedule of " + words[1] + " set; jobs: " + PeriodicCollectionJobs()
                         : "Unknown device model " + words[1];
                 case "sync-inventory":
                     service.SynchronizeInventory();
