@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Torritix.Services.PHome.Objects.Persistable;
@@ -12,12 +13,14 @@ namespace Torritix.Services.Ph.Ome.Persistence
 {
     /// <summary>
     /// The service's access to its database. Every call runs on its own short-lived context, one
-    /// call at a time; what it returns is detached, with its navigations loaded.
+    /// call at a time; what it returns is detached, with its navigations loaded. The values each
+    /// entity was loaded with are kept, so that a save writes only what the caller changed.
     /// </summary>
     public class PersistenceManager
     {
         private static readonly object myInstanceLock = new object();
         private static PersistenceManager myInstance;
+        private static readonly ConditionalWeakTable<object, Dictionary<string, object>> myLoadedValues = new ConditionalWeakTable<object, Dictionary<string, object>>();
         private readonly object myLock = new object();
         private readonly string myDatabaseFile;
 
@@ -52,8 +55,12 @@ namespace Torritix.Services.Ph.Ome.Persistence
             {
                 using (PhomeDbContext context = new PhomeDbContext(myDatabaseFile))
                 {
-                    context.ChangeTracker.QueryTrackingBehavior = QueryTrackingBehavior.NoTrackingWithIdentityResolution;
-                    return work(context);
+                    TResult result = work(context);
+                    foreach (EntityEntry entry in context.ChangeTracker.Entries().Where(e => e.State == EntityState.Unchanged))
+                    {
+                        myLoadedValues.AddOrUpdate(entry.Entity, entry.Properties.ToDictionary(p => p.Metadata.Name, p => p.CurrentValue));
+                    }
+                    return result;
                 }
             }
         }
@@ -76,13 +83,14 @@ namespace Torritix.Services.Ph.Ome.Persistence
         }
 
         /// <summary>
-        /// Saves the entity with the graph it holds: an entity whose key is unset is inserted,
-        /// one whose key is set is updated.
+        /// Saves the entity with the graph it holds: an entity whose key is unset is inserted; of one
+        /// that was loaded here only the properties changed since are written; any other is updated whole.
         /// </summary>
         public void Update<T>(T entity) where T : class
         {
             Run(context =>
             {
+                List<KeyValuePair<EntityEntry, Dictionary<string, object>>> loaded = new List<KeyValuePair<EntityEntry, Dictionary<string, object>>>();
                 context.ChangeTracker.TrackGraph(entity, (object)null, node =>
                 {
                     if (!node.Entry.IsKeySet)
@@ -94,9 +102,26 @@ namespace Torritix.Services.Ph.Ome.Persistence
                     {
                         return false;
                     }
+                    Dictionary<string, object> values;
+                    if (myLoadedValues.TryGetValue(node.Entry.Entity, out values))
+                    {
+                        node.Entry.State = EntityState.Unchanged;
+                        loaded.Add(new KeyValuePair<EntityEntry, Dictionary<string, object>>(node.Entry, values));
+                        return true;
+                    }
                     node.Entry.State = EntityState.Modified;
                     return true;
                 });
+                foreach (KeyValuePair<EntityEntry, Dictionary<string, object>> entry in loaded)
+                {
+                    foreach (PropertyEntry property in entry.Key.Properties.Where(p => !p.Metadata.IsPrimaryKey()))
+                    {
+                        object value;
+                        entry.Value.TryGetValue(property.Metadata.Name, out value);
+                        property.OriginalValue = value;
+                        property.IsModified = !property.Metadata.GetValueComparer().Equals(property.CurrentValue, value);
+                    }
+                }
                 context.SaveChanges();
             });
         }

@@ -76,6 +76,37 @@ namespace PhomeService.Tests
             Assert.True(ServiceFixture.WaitFor(() => myPm.GetAssetOverviewForServiceTag("OMQ0101").DiagnosticStatus == "failedCollection"));
         }
 
+        [Fact]
+        public void ValidationOfANewDeviceKeepsTheCaseOmeQueryJobStored()
+        {
+            DeviceValidationMonitor.Initialize();
+            GroupCredentialMapper credentials = new GroupCredentialMapper { Group = myPm.GetDefaultGroup(), DeviceModel = myPm.FindDevicModelByName("LINUX"),
+                Credential = new Credential { UserName = "root", Password = ServiceFixture.Encrypt("secret") } };
+            myPm.Update(credentials);
+            Settings settings = Settings.GetInstance();
+            settings.LastAlertReadTime = DateTime.Now.ToString();
+            settings.LastAlertID = 200;
+            myFixture.WriteData(new
+            {
+                alerts = new[] { Alert(201, "OMQ0201", "PowerEdge R640", "Red Hat Enterprise Linux 8", "1.3.6.1.4.1.674.10892.1", 1354, 1) },
+                warranties = new { OMQ0201 = "WARRANTY_ACTIVE" }
+            });
+            try
+            {
+                new OMEQueryJob().Execute();
+
+                Assert.True(ServiceFixture.WaitFor(() => myPm.GetAssetOverviewForServiceTag("OMQ0201").DiagnosticStatus == "CredentialsConfigured"));
+                AssetOverview overview = myPm.GetAssetOverviewForServiceTag("OMQ0201");
+                Assert.Equal((string)myFixture.Server.CaseServer.Cases.Single(c => (string)c["ServiceTag"] == "OMQ0201")["CaseId"], overview.CaseId);
+                Assert.Equal("FOUND_CASE", overview.CaseStatus);
+                Assert.Equal("VALID", overview.WarrantyStatus);
+            }
+            finally
+            {
+                myPm.Delete(credentials);
+            }
+        }
+
         [Theory]
         [InlineData(false, 0, 1, MaintenanceModeAction.UPDATE_HISTORY, -1)]
         [InlineData(false, 1, 3, MaintenanceModeAction.RECEIVE_START, 1)]
