@@ -139,6 +139,8 @@ namespace PhomeService.Tests
         [Fact]
         public void CasePreFetchJobStoresOpenCasesAndCaseQueryJobClearsClosedOnes()
         {
+            // a device recorded from an alert without a service tag, queried before the one with a case
+            Asset untagged = ServiceFixture.AddAsset("", "PowerEdge R720", "Windows", "WINDOWS", "Server", "DSET", "10.3.0.9");
             ServiceFixture.AddAsset("CAS0001", "PowerEdge R720", "Windows", "WINDOWS", "Server", "DSET", "10.3.0.1");
             myFixture.WriteData(new { warranties = new { CAS0001 = "WARRANTY_ACTIVE" } });
             OpenCase("CAS0001");
@@ -149,6 +151,7 @@ namespace PhomeService.Tests
             myPm.Update(stale.AssetOverview);
 
             new CasePreFetchJob().Execute();
+            myPm.RemoveUnwantedDeviceFromDB(untagged, null, null);
 
             AssetOverview withCase = myPm.GetAssetOverviewForServiceTag("CAS0001");
             Assert.Equal("CASE_OPEN", withCase.CaseStatus);

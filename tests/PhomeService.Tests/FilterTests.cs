@@ -16,7 +16,7 @@ namespace PhomeService.Tests
         [InlineData("PowerEdge R720", "1.3.6.1.4.1.674.10892.5", true, "LASSO", "Server")]
         [InlineData("EqualLogic PS6100", "1.3.6.1.4.1.12740", false, "LASSO", "Storage")]
         [InlineData("PowerEdge M1000e", "1.3.6.1.4.1.674.10892.2", false, "LASSO", "Chassis")]
-        [InlineData("Dell Networking S4810", "1.3.6.1.4.1.6027", false, "LASSO", "Switch")]
+        [InlineData("Dell Networking S4810", "1.3.6.1.4.1.6027.3.1", false, "LASSO", "Switch")]
         public void EachFamilyResolvesToItsTool(string model, string eventSource, bool isIdrac, string tool, string type)
         {
             DevicesDevice fromAlert = DeviceFilter.Instance.IsSupported(new PhoneHomeAlertsResult { Model = model, EnterpriseOID = eventSource, isIDrac = isIdrac });
@@ -58,6 +58,19 @@ namespace PhomeService.Tests
 
             Assert.Equal(new[] { 1, 3 }, alerts.ConvertAll(a => a.AlertId));
             Assert.Equal("Fan failure", AlertFilter.Instance.GetAlertPolicy(alerts[0]).Description);
+        }
+
+        [Fact]
+        public void SwitchAlertIsAdmittedByBothFiles()
+        {
+            PhoneHomeAlertsResult alert = Alert(4, "1.3.6.1.4.1.6027.3.1", 1);
+            alert.Model = "Dell Networking S4810";
+            List<PhoneHomeAlertsResult> alerts = new List<PhoneHomeAlertsResult> { alert };
+
+            AlertFilter.Instance.FilterAlerts(alerts);
+
+            Assert.Single(alerts);
+            Assert.Equal("Switch", DeviceFilter.Instance.IsSupported(alert).Type);
         }
 
         [Fact]

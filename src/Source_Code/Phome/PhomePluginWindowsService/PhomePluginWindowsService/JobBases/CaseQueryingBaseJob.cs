@@ -81,7 +81,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.JobBases
                             var tagParts = item.Split('-');
                             tag = tagParts[0];
                         }
-                        if (!serviceTags.Contains(tag))
+                        if (!String.IsNullOrEmpty(tag) && !serviceTags.Contains(tag))
                         {
                             serviceTags.Add(tag);
                         }
