@@ -103,8 +103,24 @@ namespace Torritix.Services.PHome.Service
             }
         }
 
-        /// <summary>Calls the console operation a request line names; answers with what it did.</summary>
+        /// <summary>
+        /// Calls the console operation a request line names; answers with what it did, or, as the
+        /// console's WCF fault did, with the message of the operation's exception.
+        /// </summary>
         public static string HandleRequest(string line)
+        {
+            try
+            {
+                return CallOperation(line);
+            }
+            catch (Exception e)
+            {
+                Logger.GetInstance().LogEvent(typeof(Program).Name, LogLevel.ERROR, "Request '" + line.Trim() + "' failed: " + e);
+                return "Request failed: " + e.Message;
+            }
+        }
+
+        private static string CallOperation(string line)
         {
             string[] words = line.Trim().Split((char[])null, 3, StringSplitOptions.RemoveEmptyEntries);
             WCFService service = WCFService.Instance;
@@ -128,7 +144,7 @@ namespace Torritix.Services.PHome.Service
                     return "Inventory synchronised: " + service.GetAllSupportedDevices().Count + " devices";
                 case "auto-update":
                     service.StartAutoUpdate();
-                    return "Auto-update started";
+                    return "Auto-update requested";
                 case "devices":
                     return string.Join(Environment.NewLine, service.GetAllSupportedDevices().ConvertAll(d => string.Join(" ", d.ServiceTag, d.DeviceName, d.Model, d.OSName)));
             }

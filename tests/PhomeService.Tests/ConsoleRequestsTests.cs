@@ -68,6 +68,9 @@ namespace PhomeService.Tests
             Program.HandleRequest("collection-schedule VM 0 0 5 * * ?");
             Assert.True(HasJob("VMPeriodicCollectionJob"));
             Assert.Equal("0 0 5 * * ?", myPm.FindDevicModelByName("VM").SchedulePolicy.CronString);
+
+            Assert.Equal("Request failed: Illegal characters for this position: 'NOT'", Program.HandleRequest("collection-schedule LINUX not-a-cron"));
+            Assert.StartsWith("Schedule of LINUX set", Program.HandleRequest("collection-schedule LINUX"));
         }
 
         [Fact]
@@ -86,7 +89,7 @@ namespace PhomeService.Tests
             string record = Path.Combine(Settings.GetInstance().InstallDir, "auto-update.log");
             File.Delete(record);
 
-            Program.HandleRequest("auto-update");
+            Assert.Equal("Auto-update requested", Program.HandleRequest("auto-update"));
             Assert.True(ServiceFixture.WaitFor(() => File.Exists(record) && File.ReadAllLines(record).Length == 1));
 
             Settings.GetInstance().IsFreshInstall = "2";
