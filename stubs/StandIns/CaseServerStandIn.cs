@@ -70,10 +70,15 @@ namespace PhomeStandIns
                 }
                 else if (path == "/devices")
                 {
+                    // a device is kept only with a service tag and a device type; any other answers status code 1
                     return new JsonArray(JsonNode.Parse(body).AsArray().Select(device =>
                     {
-                        myDevices.Add(device.DeepClone());
-                        return (JsonNode)new JsonObject { ["ServiceTag"] = (string)device["ServiceTag"], ["StatusCode"] = "0" };
+                        bool complete = !string.IsNullOrEmpty((string)device["ServiceTag"]) && !string.IsNullOrEmpty((string)device["DeviceType"]);
+                        if (complete)
+                        {
+                            myDevices.Add(device.DeepClone());
+                        }
+                        return (JsonNode)new JsonObject { ["ServiceTag"] = (string)device["ServiceTag"], ["StatusCode"] = complete ? "0" : "1" };
                     }).ToArray());
                 }
                 else if (path == "/service-tags")
