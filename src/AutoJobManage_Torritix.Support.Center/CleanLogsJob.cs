@@ -52,7 +52,7 @@ namespace Torritix.Services.PHome.Jobs
 
         private void deleteOldElmahFiles()
         {
-            double elmahLogFilesDaysOld = Convert.ToDouble(System.Configuration.ConfigurationManager.AppSettings["ElmahLogFilesAgeInDays"]);
+            double elmahLogFilesDaysOld = Convert.ToDouble(System.Configuration.ConfigurationManager.AppSettings["ElmahLogFilesAgeInDays"] ?? m_DaysOld.ToString());
             string pathToElmah = m_Path + System.Configuration.ConfigurationManager.AppSettings["ElmahLogFolder"];
             Logger.GetInstance().LogEvent(typeof(CleanLogsJob), LogLevel.INFO, "Deleting Elmah logs older than " + elmahLogFilesDaysOld + " days from " + pathToElmah);
             double numOfFilesDeleted = deleteOldFiles(pathToElmah, DateTime.Now.AddDays(-elmahLogFilesDaysOld));
@@ -80,6 +80,11 @@ namespace Torritix.Services.PHome.Jobs
             DirectoryInfo[] subDirs = di.GetDirectories();
             foreach (DirectoryInfo dirInfo in subDirs)
             {
+                // the Elmah logs keep their own age
+                if (dirInfo.FullName == Path.GetFullPath(m_Path + System.Configuration.ConfigurationManager.AppSettings["ElmahLogFolder"]).TrimEnd(Path.DirectorySeparatorChar))
+                {
+                    continue;
+                }
                 numOfFilesDeleted += deleteOldFiles(dirInfo.FullName, olderThanDate);
             }
 

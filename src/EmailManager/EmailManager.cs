@@ -66,7 +66,7 @@ namespace Torritix.Services.PHome.EmailManager
             }
             try
             {
-                using (MailMessage message = new MailMessage(ConfigurationManager.AppSettings["SmtpFrom"], string.Join(",", recipients), subject, body.ToString().Replace("\n", "\r\n")))
+                using (MailMessage message = new MailMessage(ConfigurationManager.AppSettings["SmtpFrom"], string.Join(",", recipients), subject, body.ToString().ReplaceLineEndings("\r\n")))
                 using (SmtpClient client = CreateClient())
                 {
                     message.BodyTransferEncoding = System.Net.Mime.TransferEncoding.SevenBit;

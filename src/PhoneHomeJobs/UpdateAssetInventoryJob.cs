@@ -62,8 +62,11 @@ namespace Torritix.Services.PHome.Jobs
                         ExportAssets(assets, inventoryFile);
                         myLogger.LogEvent(GetName(), LogLevel.INFO, string.Format("Uploading file {0}", inventoryFile));
                         UploadAssets(inventoryFile);
-                        Settings.GetInstance().LastAssetInventory = DateTime.Now.ToString();
-                        myLogger.LogEvent(GetType().Name, LogLevel.INFO, "Done updating asset inventory, LastAssetInventory set to " + Settings.GetInstance().LastAssetInventory + ".");
+                        if (m_ErrorCode == 0)
+                        {
+                            Settings.GetInstance().LastAssetInventory = DateTime.Now.ToString();
+                            myLogger.LogEvent(GetType().Name, LogLevel.INFO, "Done updating asset inventory, LastAssetInventory set to " + Settings.GetInstance().LastAssetInventory + ".");
+                        }
                     }
                     else
                     {
@@ -155,6 +158,8 @@ namespace Torritix.Services.PHome.Jobs
             arguments = arguments + "," + proxyInfo;
             
             m_OutputDirectory = Settings.GetInstance().ReportsDir;
+            // no upload has run yet
+            m_ErrorCode = -1;
             if (File.Exists(command32))
             {
                 ExecuteUpload(command32, arguments, filename);

@@ -17,7 +17,7 @@ namespace Torritix.Services.PHome.Setting
     {
         public const string FileName = "settings.xml";
 
-        /// <summary>The key material of <see cref="PHomeEncryption"/>.</summary>
+        /// <summary>The key material of <see cref="PHomeEncryption"/>, joined with the installation's own secret.</summary>
         public const string DATA01 = "PHome-Data01-Torritix";
 
         private static readonly object myLock = new object();

@@ -23,7 +23,8 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWCFService
 
         public bool IsNetworkTestSuccessful()
         {
-            return GetNetworkValidationTestResults().Values.All(result => result.StartsWith("Pass"));
+            Dictionary<string, string> results = GetNetworkValidationTestResults();
+            return results.Count > 0 && results.Values.All(result => result.StartsWith("Pass"));
         }
     }
 }

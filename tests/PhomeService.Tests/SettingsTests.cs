@@ -36,6 +36,8 @@ namespace PhomeService.Tests
 
             Assert.NotEqual("S3cret!", cipher);
             Assert.Equal("S3cret!", PHomeEncryption.getInstance(Settings.DATA01).GetDecryptedString(cipher));
+            // the key is the installation's own, kept from other users
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(PHomeEncryption.KeyFile));
         }
     }
 }

@@ -80,6 +80,27 @@ namespace PhomeService.Tests
                 settings.SetValue("ID", id);
             }
             Assert.True(File.Exists(configuration));
+
+            // an upload that never ran keeps the configuration file
+            string client = Path.Combine(Path.GetDirectoryName(myUploads), @"C:\Windows\System32\rundll32.exe");
+            File.Move(client, client + ".away");
+            try
+            {
+                new LogFileUploaderJob().Execute();
+            }
+            finally
+            {
+                File.Move(client + ".away", client);
+            }
+            Assert.True(File.Exists(configuration));
+
+            // without yesterday's log the auto-update logs still go up
+            File.Delete(Path.Combine(settings.LogDir, "PHomeService.log." + yesterday));
+            File.WriteAllText(Path.Combine(settings.LogDir, "AutoUpdateLogFile01_" + yesterday + "_101010.log"), "auto-update log");
+
+            new LogFileUploaderJob().Execute();
+
+            Assert.Equal("auto-update log", File.ReadAllText(Path.Combine(myUploads, prefix + yesterday + "_101010-AutoUpdateLogFile01.log")));
         }
     }
 }

@@ -113,9 +113,8 @@ namespace Torritix.Services.PHome.Jobs
                         //Check if Log File exists.
                         if (!File.Exists(logFileNameToUpload))
                         {
-                            myLogger.LogEvent(GetName(), LogLevel.Info, "Log File Not present. Nothing to upload returing back.");
-                            myLogger.LogEvent(GetType().Name, LogLevel.Info, "End : LogFileUploaderJob");
-                            return;
+                            myLogger.LogEvent(GetName(), LogLevel.Info, "Log File Not present. Nothing to upload for this appender.");
+                            continue;
                         }
 
                         #endregion
@@ -207,6 +206,8 @@ namespace Torritix.Services.PHome.Jobs
         //Upload file into ACM
         void SendToUpload(string uploadFileName, string logFileLocation)
         {
+            // no upload has run yet
+            m_ErrorCode = -1;
             try
             {
                 Settings settings = Settings.GetInstance();

@@ -93,12 +93,18 @@ namespace Torritix.Services.PHome.Jobs
                myLogger.LogEvent(GetType().Name, LogLevel.Information, "Start compressing asset inventory data...");
                ZipFileOperator zipOperation = ZipFileOperator.Create(Path.Combine(Settings.GetInstance().ReportsDir, "PhoneHome", fileName + ".zip"), String.Empty);
                string[] reportFiles = Directory.GetFiles(filepath);
-               foreach (string eachFile in reportFiles)
+               try
                {
-                   string file = Path.GetFileName(eachFile);
-                   zipOperation.AddFile(ZipFileOperator.Compression.Default, eachFile, file, String.Empty);
+                   foreach (string eachFile in reportFiles)
+                   {
+                       string file = Path.GetFileName(eachFile);
+                       zipOperation.AddFile(ZipFileOperator.Compression.Default, eachFile, file, String.Empty);
+                   }
                }
-               zipOperation.Close();
+               finally
+               {
+                   zipOperation.Close();
+               }
                if (Directory.Exists(filepath))
                    Directory.Delete(filepath, true);
 

@@ -182,7 +182,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.Jobs
 
             var assetMatchingServiceTag = from asset in assetOverviews
                                           from status in deviceUploadStatus
-                                          where asset.ServiceTag.Equals(status.ServiceTag)
+                                          where (asset.ServiceTag.Length > 7 ? asset.ServiceTag.Split('-')[0] : asset.ServiceTag).Equals(status.ServiceTag)
                                           select new { asset, status };
 
             List<AssetOverview> assetOverview = assetMatchingServiceTag.Select(e => e.asset).ToList();
