@@ -174,10 +174,13 @@ namespace PhomeService.Tests
         [Fact]
         public void DeviceUploadJobUploadsTheDevicesAndCloudUiRegistrationIsRecorded()
         {
+            // a device that the device filter does not list goes up without a device type
+            Asset unlisted = ServiceFixture.AddAsset("UPL0002", "Precision 7920", "Windows 10", "WINDOWS", "", "", "10.4.0.2");
             ServiceFixture.AddAsset("UPL0001", "PowerEdge R720", "Windows", "WINDOWS", "Server", "DSET", "10.4.0.1");
 
             new DeviceUploadJob().Execute();
             new CloudUIRegistrationJob().Execute();
+            myPm.RemoveUnwantedDeviceFromDB(unlisted, null, null);
 
             Assert.NotNull(myPm.GetAssetOverviewForServiceTag("UPL0001").LastUploadTime);
             Assert.Contains(myFixture.Server.CaseServer.Handle("GET", "/devices", "").AsArray(), d => (string)d["ServiceTag"] == "UPL0001");

@@ -83,12 +83,15 @@ namespace PhomeService.Tests
         [Fact]
         public void PeriodicCollectionRunsTheToolAndUploadsTheReport()
         {
+            // a device of the model that the device filter does not list gets no tool; the others still get theirs
+            Asset unlisted = ServiceFixture.AddAsset("DIA0005", "Precision 7920", "Red Hat Enterprise Linux 8", "LINUX", "", "", "10.5.0.5");
             ServiceFixture.AddAsset("DIA0002", "PowerEdge R720", "Red Hat Enterprise Linux 8", "LINUX", "Server", "DSET", "10.5.0.2", Login("root"));
 
             new LinuxServerPeriodicCollectionJob().Execute();
 
             Assert.True(ServiceFixture.WaitFor(() => Status("DIA0002") == "COMPLETE"));
             Assert.Single(Directory.GetFiles(UploadsFolder, "Periodic_DSET_Report_for[10.5.0.2_SvcTag_DIA0002_*.zip"));
+            myPm.RemoveUnwantedDeviceFromDB(unlisted, null, null);
         }
 
         [Fact]

@@ -41,7 +41,12 @@ namespace PhomeService.Tests
             object toaster = Device("13", "INV0013", "Toaster 3000", "", 1, 1);
             object sw = new { deviceId = "14", name = "10.1.0.14", serviceTag = "N/A", model = "Dell Networking S4048", os = "", deviceTypeId = 8, deviceType = 8, isIDrac = false, agents = new[] { 35 },
                 switchSerialNumbers = new[] { new { switchRole = "8", switchIndex = 1, switchSerialNumber = "SNINV14" } } };
-            myFixture.WriteData(new { devices = new[] { server, array, toaster, sw }, serialNumbers = new { SNINV14 = "INV0014" } });
+            // a stack with neither a master unit (role 8) nor a unit 1, and a unit without a role
+            object stack = new { deviceId = "15", name = "10.1.0.15", serviceTag = "N/A", model = "Dell Networking S6000", os = "", deviceTypeId = 8, deviceType = 8, isIDrac = false, agents = new[] { 35 },
+                switchSerialNumbers = new[] { new { switchRole = "32", switchIndex = 2, switchSerialNumber = "SNINV15" } } };
+            object noRole = new { deviceId = "16", name = "10.1.0.16", serviceTag = "N/A", model = "Dell Networking S4048", os = "", deviceTypeId = 8, deviceType = 8, isIDrac = false, agents = new[] { 35 },
+                switchSerialNumbers = new[] { new { switchRole = (string)null, switchIndex = 1, switchSerialNumber = "SNINV16" } } };
+            myFixture.WriteData(new { devices = new[] { server, array, toaster, sw, stack, noRole }, serialNumbers = new { SNINV14 = "INV0014", SNINV15 = "INV0015", SNINV16 = "INV0016" } });
 
             new GetInventoryJob().Execute();
 
@@ -50,6 +55,8 @@ namespace PhomeService.Tests
             Assert.Null(ModelOf("INV0013"));
             Assert.Equal("DELLNETWORKING", ModelOf("INV0014"));
             Assert.Equal("INV0014", PersistenceManager.GetInstance().GetSerialNumberServicetagMapper("SNINV14").ServiceTag);
+            Assert.Equal("DELLNETWORKING", ModelOf("INV0016"));
+            Assert.Null(ModelOf("INV0015"));
             Assert.Equal("LASSO", PersistenceManager.GetInstance().GetAssetOverviewForServiceTag("INV0012").DiagsToolType);
 
             myFixture.WriteData(new { devices = new[] { server, sw }, serialNumbers = new { SNINV14 = "INV0014" } });

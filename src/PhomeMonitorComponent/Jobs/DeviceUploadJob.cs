@@ -109,7 +109,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.Jobs
                                 DeviceIP = IPAddress.TryParse(asset.IPAddress, out IPAddrs) ? asset.IPAddress : string.Empty,
                                 DeviceModel = asset.Model,
                                 DeviceName = asset.IPAddress == null ? string.Empty : asset.IPAddress,
-                                DeviceType = filteredDevice.SystemTypeDelta,
+                                DeviceType = filteredDevice == null ? string.Empty : filteredDevice.SystemTypeDelta,
                                 DiagnosticsOptIn = settings.RunDiagnostics,
                                 DiagnosticsOptInSpecified = settings.RunDiagnostics,
                                 OS = asset.OSName

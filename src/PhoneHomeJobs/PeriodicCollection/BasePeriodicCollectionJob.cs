@@ -76,7 +76,7 @@ namespace Torritix.Services.PHome.Jobs.PeriodicCollection
             if (device == null)
             {
                 device = DeviceFilter.Instance.IsSupported(asset);
-                if (!(device.Diagnostic.Type.Equals("DSET", StringComparison.CurrentCultureIgnoreCase)))
+                if (device != null && !(device.Diagnostic.Type.Equals("DSET", StringComparison.CurrentCultureIgnoreCase)))
                 {
                     device = null;
                 }

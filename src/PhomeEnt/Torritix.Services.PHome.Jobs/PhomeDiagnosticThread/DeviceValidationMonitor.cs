@@ -22,7 +22,7 @@ namespace Torritix.Services.PHome.Jobs
         static DeviceValidationMonitor()
         {
             DeviceValidation.InvokeValidationTestListner += DeviceValidationTestListner;
-            Thread th = new Thread(ExecuteDsetDeviceValidation);
+            Thread th = new Thread(ExecuteDsetDeviceValidation) { IsBackground = true };
             th.Start();
            
         }
@@ -141,16 +141,29 @@ namespace Torritix.Services.PHome.Jobs
                     queueEvent.WaitOne();
                     try
                     {
-                        DsetDeviceValidationJob deviceValTooJob = new DsetDeviceValidationJob { DeviceProperty = queue.Dequeue() };
+                        DeviceValidationProperty device;
+                        lock (queueLock)
+                        {
+                            device = queue.Dequeue();
+                        }
+                        DsetDeviceValidationJob deviceValTooJob = new DsetDeviceValidationJob { DeviceProperty = device };
                         deviceValTooJob.Execute();
                     }
-                    catch
+                    catch (System.Exception ex)
                     {
+                        logger.LogEvent(typeof(DeviceValidationMonitor).Name, LogLevel.ERROR, "DSET device validation failed: " + ex.Message);
                     }
                 }
                 else
                 {
-                    queueEvent.Reset();
+                    // reset only while the queue is still empty, so that a device queued meanwhile is not missed
+                    lock (queueLock)
+                    {
+                        if (queue.Count == 0)
+                        {
+                            queueEvent.Reset();
+                        }
+                    }
                     queueEvent.WaitOne();
                 }
             }

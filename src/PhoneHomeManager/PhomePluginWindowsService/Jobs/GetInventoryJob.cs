@@ -109,7 +109,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.Jobs
                                 List<SwitchDeviceSerialNumber> switchDeviceSerialNumber = connector.GetSwitchDeviceSerialNumber(asset.DeviceId);
                                 if (switchDeviceSerialNumber != null && switchDeviceSerialNumber.Count > 0)
                                 {
-                                     int vlt = switchDeviceSerialNumber.FindAll(item => item.SwitchRole.Equals("32")).Count;
+                                     int vlt = switchDeviceSerialNumber.FindAll(item => item.SwitchRole == "32").Count;
                                      if (vlt > 0)
                                      {
                                         SwitchDeviceSerialNumber switchDeviceSerialNumberObj = new SwitchDeviceSerialNumber();
@@ -120,7 +120,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.Jobs
                                             myList.Add(switchDeviceSerialNumberObj);
 
                                         }
-                                        else
+                                        else if (switchDeviceSerialNumber.Exists(item => item.SwitchIndex.Equals(1)))
                                         {
                                             myList.Add(switchDeviceSerialNumber.Find(item => item.SwitchIndex.Equals(1)));
                                         }
@@ -165,7 +165,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.Jobs
                                                     {
                                                         foreach (SwitchDeviceSerialNumber serialNumber in serialNoList)
                                                         {
-                                                            if (assetWitoutServiceTag.DeviceId == serialNumber.DeviceId)
+                                                            if (assetWitoutServiceTag.DeviceId == serialNumber.DeviceId && serialNumberServiceTag.ContainsKey(serialNumber.SwitchSerialNumber))
                                                             {
                                                                 SerialNumberServiceTagMapper serialNumberServiceTagMapperDelete = persistenceManager.GetSerialNumberServicetagMapper(serialNumber.SwitchSerialNumber);
                                                                 if (serialNumberServiceTagMapperDelete != null)
@@ -431,7 +431,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.Jobs
             }
             catch (Exception ex)
             {
-                if (ex.InnerException.Message.Contains("Abort due to constraint violation"))
+                if (ex.InnerException != null && ex.InnerException.Message.Contains("Abort due to constraint violation"))
                 {
                     myLogger.LogEvent("Unique key constraint violation for Column: ServiceTag, Table: AssetOverview", LogLevel.Warning, ex.Message);
                 }
