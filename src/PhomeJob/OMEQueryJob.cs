@@ -218,7 +218,7 @@ namespace Torritix.Services.PHome.Jobs
         private bool SendPagedAlerts(List<PhoneHomeAlertsResult> sendAlerts, out List<CaseResponseDataType> cases)
         {
             cases = new List<CaseResponseDataType>();
-            bool sentToServer = false;
+            bool sentToServer = true;
             int pageSize = 10;
 
             // let's handle our paging...
@@ -275,10 +275,10 @@ namespace Torritix.Services.PHome.Jobs
                     }
                 }
 
-                // mark the page as successful
-                if (sendPageToServer)
+                // a page that failed fails the batch, so that its alerts are sent again
+                if (!sendPageToServer)
                 {
-                    sentToServer = sendPageToServer;
+                    sentToServer = false;
                 }
             }
 
@@ -389,7 +389,7 @@ namespace Torritix.Services.PHome.Jobs
                                 if (string.Equals("N/A", alert.ServiceTag) || string.Equals("NA", alert.ServiceTag) || String.IsNullOrEmpty(alert.ServiceTag))
                                 {
                                     isNewEnclosure = false;
-                                    AssetOverview existingIpAssets = existingAssets.Find(test => test.IPAddress.ToUpper() == alert.Device.ToUpper());
+                                    AssetOverview existingIpAssets = existingAssets.Find(test => test.IPAddress?.ToUpper() == alert.Device.ToUpper());
                                     if (existingIpAssets != null)
                                     {
                                         alert.ServiceTag = existingIpAssets.ServiceTag;
@@ -498,7 +498,7 @@ namespace Torritix.Services.PHome.Jobs
                             }
                             catch (Exception e)
                             {
-                                if (e.InnerException.Message.Contains("Abort due to constraint violation"))
+                                if (e.InnerException != null && e.InnerException.Message.Contains("Abort due to constraint violation"))
                                 {
                                     ourLogger.LogEvent(
                                         "Unique key constraint violation for Column: ServiceTag, Table: AssetOverview",
@@ -557,10 +557,9 @@ namespace Torritix.Services.PHome.Jobs
 
             List<AssetOverview> assetLookup = pm.Get<AssetOverview>();
             
-            bool changedCaseStatus = false;
-
             foreach (CaseResponseDataType caseResponse in cases)
             {
+                bool changedCaseStatus = false;
                 AssetOverview asset = assetLookup.Find(test => test.ServiceTag.Contains(caseResponse.ServiceTag));
                 if (asset != null && caseResponse.CaseStatus != CaseStatusType.RETRY)
                 {
@@ -835,7 +834,7 @@ namespace Torritix.Services.PHome.Jobs
                         }
                         else
                         {
-                            foreach (PhoneHomeAlertsResult item in newAlerts)
+                            foreach (PhoneHomeAlertsResult item in newAlerts.FindAll(node => node.ServiceTag.StartsWith(rawCase.ServiceTag + "-")))
                             {
                                 asset = cachedAssetData.Find(test => test.ServiceTag == item.ServiceTag);
                                 if (asset != null)
@@ -992,7 +991,7 @@ namespace Torritix.Services.PHome.Jobs
             if (device == null)
             {
                 device = DeviceFilter.Instance.IsSupported(asset);
-                if (!device.Diagnostic.Type.Equals("DSET", StringComparison.CurrentCultureIgnoreCase))
+                if (device != null && !device.Diagnostic.Type.Equals("DSET", StringComparison.CurrentCultureIgnoreCase))
                 {
                     device = null;
                 }
@@ -1073,7 +1072,7 @@ namespace Torritix.Services.PHome.Jobs
 
                 // enclosure event
                 int enclosureId;
-                if (enclosureList != null && int.TryParse(alert.Message.Substring(alert.Message.IndexOf("Enclosure") + 10, 1), out enclosureId))
+                if (enclosureList != null && alert.Message.IndexOf("Enclosure") >= 0 && int.TryParse(alert.Message.Substring(alert.Message.IndexOf("Enclosure") + 10, 1), out enclosureId))
                 {
                     enclosureList = enclosureList.FindAll(item => item.EnclosureId == Convert.ToString(enclosureId));
 

@@ -25,10 +25,10 @@ namespace PhomeService.Tests
             myFixture = fixture;
         }
 
-        private static object Alert(int id, string tag, string model, string os, string oid, int trap, int type)
+        private static object Alert(int id, string tag, string model, string os, string oid, int trap, int type, string nodeId = null)
         {
             return new { alertId = id, dateTime = DateTime.Now.ToString("s"), deviceId = "d" + tag, device = "10.2.0." + id, serviceTag = tag, ipAddress = "10.2.0." + id, model, os, deviceTypeId = type, deviceType = type, isIDrac = false,
-                enterpriseOID = oid, specificOID = trap, message = "Fan 1 failed", severity = "Critical" };
+                enterpriseOID = oid, specificOID = trap, message = "Fan 1 failed", severity = "Critical", nodeId };
         }
 
         /// <summary>Opens a case on the case server stand-in the way an alert does.</summary>
@@ -74,6 +74,63 @@ namespace PhomeService.Tests
             Assert.True(myPm.Get<AlertHistory>().Count >= 3);
             // not entitled: diagnostics only; without credentials the run ends as a failed collection
             Assert.True(ServiceFixture.WaitFor(() => myPm.GetAssetOverviewForServiceTag("OMQ0101").DiagnosticStatus == "failedCollection"));
+        }
+
+        [Fact]
+        public void OmeQueryJobSendsAgainTheAlertsOfAPageThatFailed()
+        {
+            string[] tags = Enumerable.Range(301, 11).Select(id => "PAG0" + id).ToArray();
+            foreach (string tag in tags)
+            {
+                ServiceFixture.AddAsset(tag, "PowerEdge R730", "Windows Server 2016", "WINDOWS", "Server", "DSET", "10.2.0." + tag.Substring(4));
+            }
+            Settings settings = Settings.GetInstance();
+            settings.LastAlertReadTime = DateTime.Now.ToString();
+            settings.LastAlertID = 300;
+            object[] alerts = tags.Select((tag, i) => Alert(301 + i, tag, "PowerEdge R730", "Windows Server 2016", "1.3.6.1.4.1.674.10892.1", 1104, 1)).ToArray();
+            Dictionary<string, object> warranties = tags.ToDictionary(tag => tag, tag => (object)"WARRANTY_ACTIVE");
+            // a warranty the case server cannot read fails the second page, the eleventh alert
+            warranties["PAG0311"] = 5;
+            myFixture.WriteData(new { alerts, warranties });
+
+            new OMEQueryJob().Execute();
+
+            Assert.Equal(300, settings.LastAlertID);
+
+            warranties["PAG0311"] = "WARRANTY_ACTIVE";
+            myFixture.WriteData(new { alerts, warranties });
+
+            new OMEQueryJob().Execute();
+
+            Assert.Equal(311, settings.LastAlertID);
+            Assert.Contains(myFixture.Server.CaseServer.Cases, c => (string)c["ServiceTag"] == "PAG0311");
+        }
+
+        [Fact]
+        public void DiagnosticsOfAMultiNodeCaseRunOnlyOnItsNodes()
+        {
+            ServiceFixture.AddAsset("FMA0401-1", "PowerEdge FM120x4", "Windows Server 2016", "WINDOWS", "Server", "DSET", "10.2.0.401");
+            ServiceFixture.AddAsset("FMB0402-2", "PowerEdge FM120x4", "Windows Server 2016", "WINDOWS", "Server", "DSET", "10.2.0.402");
+            Settings settings = Settings.GetInstance();
+            settings.LastAlertReadTime = DateTime.Now.ToString();
+            settings.LastAlertID = 400;
+            ScheduleManager.GetInstance().Start();
+            myFixture.WriteData(new
+            {
+                alerts = new[]
+                {
+                    Alert(401, "FMA0401", "PowerEdge FM120x4", "Windows Server 2016", "1.3.6.1.4.1.674.10892.1", 1104, 1, "1"),
+                    Alert(402, "FMB0402", "PowerEdge FM120x4", "Windows Server 2016", "1.3.6.1.4.1.674.10892.1", 1104, 1, "2")
+                },
+                warranties = new { FMA0401 = "WARRANTY_NOT_ENTITLED", FMB0402 = "WARRANTY_ACTIVE" }
+            });
+
+            new OMEQueryJob().Execute();
+
+            // not entitled: diagnostics only, for the node of FMA0401; FMB0402 has its case
+            Assert.True(ServiceFixture.WaitFor(() => myPm.GetAssetOverviewForServiceTag("FMA0401-1").DiagnosticStatus == "failedCollection"));
+            Assert.False(ServiceFixture.WaitFor(() => myPm.GetAssetOverviewForServiceTag("FMB0402-2").DiagnosticStatus != "", 3));
+            Assert.Equal("FOUND_CASE", myPm.GetAssetOverviewForServiceTag("FMB0402-2").CaseStatus);
         }
 
         [Fact]

@@ -145,7 +145,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.JobBases
                             //ok run completed, mark these as queried
                             finally
                             {
-                                foreach (var item in serviceTags)
+                                foreach (var item in serviceTags.GetRange(i, Math.Min(pageSize, serviceTags.Count - i)))
                                 {
                                     if (!String.IsNullOrEmpty(item))
                                     {
@@ -231,6 +231,10 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.JobBases
             var pm = Ph.Ome.Persistence.PersistenceManager.GetInstance();
             var dbAssets = pm.Get<AssetOverview>();
             var assetDevice = dbAssets.Find((test) => { return test.ServiceTag.Contains(rawCase.CaseInfo.ServiceTag); });
+            if (assetDevice == null)
+            {
+                return;
+            }
             CaseStatus result;
             string status = rawCase.CaseInfo.Status;
             string[] statusSplit = status.Split(' ');
