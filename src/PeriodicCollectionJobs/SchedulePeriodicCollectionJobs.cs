@@ -135,7 +135,7 @@ namespace Torritix.Services.PHome.Jobs.PeriodicCollection
             {
                 deviceInformation = Torritix.Services.Ph.Ome.DeviceFiltering.DeviceFilter.Instance.IsSupported(asset);
 
-                if (!deviceInformation.Diagnostic.Type.Equals("DSET", StringComparison.CurrentCultureIgnoreCase))
+                if (deviceInformation != null && !deviceInformation.Diagnostic.Type.Equals("DSET", StringComparison.CurrentCultureIgnoreCase))
                 {
                     deviceInformation = null;
                 }

@@ -91,6 +91,9 @@ namespace PhomeService.Tests
 
             Assert.True(ServiceFixture.WaitFor(() => Status("DIA0002") == "COMPLETE"));
             Assert.Single(Directory.GetFiles(UploadsFolder, "Periodic_DSET_Report_for[10.5.0.2_SvcTag_DIA0002_*.zip"));
+            // as a newly added device, it is marked as not supported
+            SchedulePeriodicCollectionJobs.UpdatePeriodicCollectionStausForNewDevice(unlisted.AssetOverview);
+            Assert.Equal("Diag_Not_Supported", Status("DIA0005"));
             myPm.RemoveUnwantedDeviceFromDB(unlisted, null, null);
         }
 
