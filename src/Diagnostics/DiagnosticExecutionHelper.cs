@@ -38,7 +38,7 @@ namespace Torritix.Services.PHome.Jobs
         private const string FX2_DEVICE_MODEL = "PowerEdge FX2";
         private const string EQUALLOGIC_DEVICE_MODEL = "EqualLogic";
         private const string COMPELLENT_DEVICE_MODEL = "Scv2000";
-        private int DefaultTimeout = Settings.GetInstance().DiagnosticTimeout * 60000;
+        private int DefaultTimeout = Settings.GetInstance().DiagnosticTimeout * minute;
 
         StringBuilder m_OutputBuffer = new StringBuilder();
         string m_OutputFile;

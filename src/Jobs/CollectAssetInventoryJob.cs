@@ -20,7 +20,7 @@ namespace Torritix.Services.PHome.Jobs
        private static Logger myLogger = Logger.GetInstance();
        private string jobName = "CollectAssetInventoryJob";
        private string jobDescription = "Updates the list of assets we are aware of";
-       private int DefaultTimeout = (Settings.GetInstance().DiagnosticTimeout)*60000;
+       private int DefaultTimeout = (Settings.GetInstance().DiagnosticTimeout)*minute;
 
         public CollectAssetInventoryJob()
         {

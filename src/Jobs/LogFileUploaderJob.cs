@@ -20,7 +20,7 @@ namespace Torritix.Services.PHome.Jobs
 
         string myName = "LogFileUploaderJob";
         string myDescription = "Uploads the client plugin applications log file into ACM";
-        int DefaultTimeout = Settings.GetInstance().DiagnosticTimeout * 60000;
+        int DefaultTimeout = Settings.GetInstance().DiagnosticTimeout * minute;
         /// <summary>
         /// Initializes a new instance of the <see cref="LogFileUploaderJob"/> class.
         /// </summary>

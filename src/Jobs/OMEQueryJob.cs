@@ -357,7 +357,7 @@ namespace Torritix.Services.PHome.Jobs
             {
                 if (alert.Model.Contains("VRTX"))
                 {
-                    if (alert.DeviceTypeId == 4 || alert.isIDrac)
+                    if (alert.DeviceTypeId == (int)DeviceType.ClassicIdracDevice || alert.isIDrac)
                     {
                         alert.Model = alert.Model.Split('(')[0];
                     }
@@ -378,7 +378,7 @@ namespace Torritix.Services.PHome.Jobs
 
                     Boolean isNewEnclosure = true;
 
-                    if (alert.DeviceTypeId == 8)
+                    if (alert.DeviceTypeId == (int)DeviceType.Force10Router)
                     {
                         IConnector iConnector = ConsoleConnector.Connector;
                         string agentId = iConnector.GetAgentIdForDevice(alert.DeviceId);
@@ -1108,7 +1108,7 @@ namespace Torritix.Services.PHome.Jobs
 
         private void RemoveIdracWithServerHavingSameServicetag(List<PhoneHomeAlertsResult> alerts)
         {
-            List<PhoneHomeAlertsResult> listOfIdracAlerts = alerts.FindAll(item => item.DeviceTypeId == 4);
+            List<PhoneHomeAlertsResult> listOfIdracAlerts = alerts.FindAll(item => item.DeviceTypeId == (int)DeviceType.ClassicIdracDevice);
             PersistenceManager pm = PersistenceManager.GetInstance();
             List<string> listOfService = new List<string>();
 

@@ -39,7 +39,7 @@ namespace Torritix.Services.PHome.Jobs
         private string myIP;
         private string myOSName;
         private string myOSRevision;
-        private int DefaultTimeout = Settings.GetInstance().DiagnosticTimeout * 60000;
+        private int DefaultTimeout = Settings.GetInstance().DiagnosticTimeout * minute;
         private string aquaServiceTag;
         private DiagnosticTool myTool;
      

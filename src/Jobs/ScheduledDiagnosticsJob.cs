@@ -46,7 +46,7 @@ namespace Torritix.Services.PHome.Jobs
         private DiagnosticTool myTool;
         private string DSETCommand = "TorritixSystemInfo.exe";
         private string LASSOCmd = "Lasso.cmd";
-        int DefaultTimeout = Settings.GetInstance().DiagnosticTimeout * 60 * 1000;
+        int DefaultTimeout = Settings.GetInstance().DiagnosticTimeout * minute;
 
         
         public ScheduledDiagnosticsJob(string jobName, AssetOverview asset, string caseId, DiagnosticTool tool, string osName)

@@ -21,7 +21,7 @@ namespace Torritix.Services.PHome.Jobs
 
         private static Logger myLogger = Logger.GetInstance();
 
-        private int DefaultTimeout = Settings.GetInstance().DiagnosticTimeout * 60000;
+        private int DefaultTimeout = Settings.GetInstance().DiagnosticTimeout * minute;
 
         public UpdateAssetInventoryJob()
         {
