@@ -46,7 +46,7 @@ namespace Torritix.Services.PHome.Jobs
             {
 
                 var pm = PersistenceManager.GetInstance();
-                int days = Convert.ToInt32(ApplicationSettings.CaseExpireDays);
+                int days = ApplicationSettings.CaseExpireDays;
                 TimeSpan ts = new TimeSpan(days, 0, 0, 0);
                 var itemList = pm.Get<AssetOverview>().FindAll(item =>
                 {

@@ -947,7 +947,7 @@ namespace Torritix.Services.PHome.Jobs
 
             if (asset.LastDiagnosticRunTime != null)
             {
-                DateTime dt = asset.LastDiagnosticRunTime.Value.AddHours((double)Settings.GetInstance().MaxDiagnosticRateHours);
+                DateTime dt = asset.LastDiagnosticRunTime.Value.AddHours(Settings.GetInstance().MaxDiagnosticRateHours);
                 if (dt.CompareTo(DateTime.Now) <= 0)
                 {
                     didRun = true;
@@ -1112,10 +1112,10 @@ namespace Torritix.Services.PHome.Jobs
             PersistenceManager pm = PersistenceManager.GetInstance();
             List<string> listOfService = new List<string>();
 
-            List<Asset> listOfIDracSAndServerInDb = (List<Asset>)pm.GetAssetsForDeviceModel("IDRAC7");
-            listOfIDracSAndServerInDb.AddRange((List<Asset>)pm.GetAssetsForDeviceModel("WINDOWS"));
-            listOfIDracSAndServerInDb.AddRange((List<Asset>)pm.GetAssetsForDeviceModel("LINUX"));
-            listOfIDracSAndServerInDb.AddRange((List<Asset>)pm.GetAssetsForDeviceModel("VM"));
+            List<Asset> listOfIDracSAndServerInDb = pm.GetAssetsForDeviceModel("IDRAC7");
+            listOfIDracSAndServerInDb.AddRange(pm.GetAssetsForDeviceModel("WINDOWS"));
+            listOfIDracSAndServerInDb.AddRange(pm.GetAssetsForDeviceModel("LINUX"));
+            listOfIDracSAndServerInDb.AddRange(pm.GetAssetsForDeviceModel("VM"));
 
             foreach (Asset item in listOfIDracSAndServerInDb)
             {

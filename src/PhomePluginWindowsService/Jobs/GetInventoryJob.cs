@@ -295,10 +295,10 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.Jobs
             {
                 List<PhoneHomeAssetsResult> idracAssetsResult = assets.FindAll(item => item.DeviceTypeId == (int)DeviceType.ClassicIdracDevice);
                 PersistenceManager persistenceManager = PersistenceManager.GetInstance();
-                List<Asset> asset = (List<Asset>)persistenceManager.GetAssetsForDeviceModel("IDRAC7");                
-                asset.AddRange((List<Asset>)persistenceManager.GetAssetsForDeviceModel("WINDOWS"));
-                asset.AddRange((List<Asset>)persistenceManager.GetAssetsForDeviceModel("LINUX"));
-                asset.AddRange((List<Asset>)persistenceManager.GetAssetsForDeviceModel("VM"));
+                List<Asset> asset = persistenceManager.GetAssetsForDeviceModel("IDRAC7");                
+                asset.AddRange(persistenceManager.GetAssetsForDeviceModel("WINDOWS"));
+                asset.AddRange(persistenceManager.GetAssetsForDeviceModel("LINUX"));
+                asset.AddRange(persistenceManager.GetAssetsForDeviceModel("VM"));
                 List<string> serviceTagList = asset.Select(iasset => iasset.AssetOverview.ServiceTag).ToList();                               
                 foreach (PhoneHomeAssetsResult phomeServer in idracAssetsResult)
                 {
