@@ -878,7 +878,7 @@ namespace Torritix.Services.PHome.Jobs
 
         /// <summary>
         /// Upload periodic collection report. We have been using rundll32.exe 4 in DSET and rundll32.exe 5 in Lasso. 
-        /// These are election codes with file hash being the file argument.
+        /// These are tool type codes with file hash being the file argument.
         /// </summary>
         /// <returns>Exit code of rundll dll error code</returns>
         private int UploadDiagnosticReport(out string uploadErrorMsg)
@@ -886,7 +886,7 @@ namespace Torritix.Services.PHome.Jobs
             string rundll32 = @"C:\Windows\SysWOW64\rundll32.exe";
             string rundll64 = @"C:\Windows\System32\rundll32.exe" ;
             Settings settings = Settings.GetInstance();
-            string election = null;
+            string toolType = null;
             string fileName = null;
             string upoadErrorDescription = string.Empty;
             int upoadErrorCode = -1;
@@ -894,11 +894,11 @@ namespace Torritix.Services.PHome.Jobs
             switch (myTool)
             {
                 case DiagnosticTool.DSET:
-                    election = "4";
+                    toolType = "4";
                     fileName = ProcessExceuctionJobBase.PathCombine(settings.ReportsDir + DSET_REPORT_PATH, m_OutputFile);
                     break;
                 case DiagnosticTool.LASSO:
-                    election = "5";
+                    toolType = "5";
                     string pathDirChar = string.Format("Lasso{0}results", Path.DirectorySeparatorChar.ToString());
                     fileName = Directory.GetFiles(settings.ReportsDir + pathDirChar, m_OutputFile, SearchOption.AllDirectories)[0];
                     if (settings.FilterPII)
@@ -912,7 +912,7 @@ namespace Torritix.Services.PHome.Jobs
                     break;
             }
 
-            string uploadArguments = string.Format("\"{0}\",RunDllInterface {1},{2}", ProcessExceuctionJobBase.PathCombine(settings.InstallDir, "FileUploadClient.dll"), fileName, election);
+            string uploadArguments = string.Format("\"{0}\",RunDllInterface {1},{2}", ProcessExceuctionJobBase.PathCombine(settings.InstallDir, "FileUploadClient.dll"), fileName, toolType);
 
             //Add proxy settings
             string proxySettings;

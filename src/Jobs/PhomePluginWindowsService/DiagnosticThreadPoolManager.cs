@@ -402,31 +402,31 @@ namespace Torritix.Services.PHome.Jobs.PhomePluginWindowsService
                     {
                         Logger.GetInstance().LogEvent(GetType().Name, LogLevel.TRACE, string.Format("SavePendingDiagsFromSmartThreadPool() - Retrieved _workItems"));
 
-                        Object wckObj = queueFieldInfoItems.GetValue(smartThreadQueueObj);
-                        if (wckObj != null)
+                        Object workItemsObj = queueFieldInfoItems.GetValue(smartThreadQueueObj);
+                        if (workItemsObj != null)
                         {
                             Logger.GetInstance().LogEvent(GetType().Name, LogLevel.TRACE, string.Format("SavePendingDiagsFromSmartThreadPool() - Retrieved workitem value"));
 
-                            Type wkcObjType = wckObj.GetType();
-                            if (wkcObjType.GetInterface("IEnumerable") != null)
+                            Type workItemsObjType = workItemsObj.GetType();
+                            if (workItemsObjType.GetInterface("IEnumerable") != null)
                             {
                                 Logger.GetInstance().LogEvent(GetType().Name, LogLevel.TRACE, string.Format("SavePendingDiagsFromSmartThreadPool() - workitem value is IEnumerable"));
 
-                                IEnumerable wckList = (IEnumerable)wckObj;
+                                IEnumerable workItemsList = (IEnumerable)workItemsObj;
 
                                 Logger.GetInstance().LogEvent(GetType().Name, LogLevel.TRACE, string.Format("SavePendingDiagsFromSmartThreadPool() - Start Looping through workItems"));
 
-                                foreach (Object item in wckList)
+                                foreach (Object item in workItemsList)
                                 {
                                     Logger.GetInstance().LogEvent(GetType().Name, LogLevel.TRACE, string.Format("SavePendingDiagsFromSmartThreadPool() - Start Foreach Loop"));
 
                                     Type itemType = item.GetType();
-                                    FieldInfo queueFieldInfo1 = itemType.GetField("_state", BindingFlags.NonPublic
+                                    FieldInfo stateFieldInfo = itemType.GetField("_state", BindingFlags.NonPublic
                                                | BindingFlags.Instance
                                                | BindingFlags.IgnoreCase);
-                                    if (queueFieldInfo1 != null)
+                                    if (stateFieldInfo != null)
                                     {
-                                        Object stateObjVal = queueFieldInfo1.GetValue(item);
+                                        Object stateObjVal = stateFieldInfo.GetValue(item);
                                         if (stateObjVal != null)
                                         {
                                             Type typeOfStateObj = stateObjVal.GetType();
