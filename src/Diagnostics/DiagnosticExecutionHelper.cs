@@ -150,8 +150,7 @@ namespace Torritix.Services.PHome.Jobs
 
         private static char GetDirectorySeparator()
         {
-            char retVal = Path.DirectorySeparatorChar;
-            return retVal;
+            return Path.DirectorySeparatorChar;
         }
 
         /// <summary>
@@ -180,8 +179,7 @@ namespace Torritix.Services.PHome.Jobs
                 }
                 case DiagnosticTool.DSET:
                {
-                    string command = "";
-                    command = GetCommand(tool);
+                    string command = GetCommand(tool);
                     myLogger.LogEvent(this.GetType().Name, LogLevel.LogInfo, string.Format("Command to be executed {0}.", command));
                     string argsForLog=null;
                     string arguments = GetArguments(asset, deviceCredentials, tool, queueType, out argsForLog);
@@ -213,8 +211,7 @@ namespace Torritix.Services.PHome.Jobs
                 }
                 case DiagnosticTool.LASSO:
                 {               
-                    string command = "";
-                    command = GetCommand(tool);
+                    string command = GetCommand(tool);
                     myLogger.LogEvent(this.GetType().Name, LogLevel.LogInfo, string.Format("Command to be executed {0}.", command));
                     string argsForLog = null;
                     string arguments = null;                    
@@ -295,8 +292,7 @@ namespace Torritix.Services.PHome.Jobs
                     {
                         DevicesDevice dropPoint = DeviceFilter.Instance.GetDiagnosticForType(tool.ToString());
                         string reportFile = PathCombine(settings.ReportsDir + DSET_REPORT_PATH, m_OutputFile);
-                        List<string> ipList = new List<string>();
-                        ipList = GetAllIPsOfLocalHost();
+                        List<string> ipList = GetAllIPsOfLocalHost();
                         // If ip is local host ip, then use only -r option to invoke DSET diagnostic
                         if (GetResolvedConnectionIPAddress(ip, ipList))
                         {

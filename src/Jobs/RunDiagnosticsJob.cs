@@ -465,8 +465,7 @@ namespace Torritix.Services.PHome.Jobs
                 myLogger.LogEvent(GetType().Name, LogLevel.DEBUG, String.Format("Command to be executed {0}.", command));
                 string arguments = null;
                 string arguForLog = null;
-                string[] password = null;
-                password = PhomePluginWindowsService.DiagnosticHelper.diagnosticHelper.GetPasswordsforInputStream(deviceCredentials, asset, ref myModel);
+                string[] password = PhomePluginWindowsService.DiagnosticHelper.diagnosticHelper.GetPasswordsforInputStream(deviceCredentials, asset, ref myModel);
 
                 //The passwords are encrypted in DB so decrypt it for command line.
                 if (!settings.EncryptLassoPwd)
@@ -620,8 +619,7 @@ namespace Torritix.Services.PHome.Jobs
 
                     DevicesDevice deviceObject = DeviceFilter.Instance.GetDiagnosticForType(myTool.ToString());
                     string outPutFile = ProcessExceuctionJobBase.PathCombine(value.ReportsDir + DSET_REPORT_PATH, m_OutputFile);
-                    List<string> ipList = new List<string>();
-                    ipList = GetAllIPsOfLocalHost();
+                    List<string> ipList = GetAllIPsOfLocalHost();
                     if (GetResolvedConnectionIPAddress(myIP, ipList))
                     {
                         arguments = string.Format("-r \"{0}\"", outPutFile) + " -a auto";
@@ -722,8 +720,7 @@ namespace Torritix.Services.PHome.Jobs
                         string optionalArgs = GetOptionalArgs(devCredentials);
                         arguments = string.Format(" {0}  {1}", outputArgs, optionalArgs);
                         string com = "";
-                        string company = "";
-                        company = "\"" + Torritix.Services.Ph.Ome.Persistence.ApplicationSettings.CompanyName + "\"";
+                        string company = "\"" + Torritix.Services.Ph.Ome.Persistence.ApplicationSettings.CompanyName + "\"";
                         com = string.Format("{0} {1}", " -CN ", company);
                         arguments += com;
 

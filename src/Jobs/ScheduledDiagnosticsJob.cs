@@ -337,8 +337,7 @@ namespace Torritix.Services.PHome.Jobs
                     string Logargument = null;
                     string param = GetArguments(deviceCredentials, out Logargument);
 
-                    string[] passwords = null;
-                    passwords = new string[1];
+                    string[] passwords = new string[1];
                     passwords[0] = deviceCredentials.password;
                     if (!settings.EncryptDsetPwd)
                     {

@@ -180,8 +180,7 @@ namespace Torritix.Services.PHome.Jobs.JobBases
 
         private static char GetDirectorySeparator()
         {
-            char DirectorySeparator = Path.DirectorySeparatorChar;
-            return DirectorySeparator;
+            return Path.DirectorySeparatorChar;
         }
 
         private static bool IsDirectorySeparator(char aChar)

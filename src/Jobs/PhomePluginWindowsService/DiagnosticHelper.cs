@@ -592,8 +592,7 @@ namespace Torritix.Services.PHome.Jobs.PhomePluginWindowsService
                 {
                     myLogger.LogEvent(GetType().Name, LogLevel.WARNING, "CMC : " + ex.Message + "Username or password might be null");
                 }
-                DeviceCredentials chassiDeviceCredential = new DeviceCredentials(cmcUsrName, cmcPassword);
-                return chassiDeviceCredential;
+                return new DeviceCredentials(cmcUsrName, cmcPassword);
             }
             string log = String.Format("No username/passwords defined for Device Model for Tool {0} IP {1} Model {2} OS {3}.", myTool.ToString(), myIP, myModel, myOSName);
             myLogger.LogEvent(GetType().Name, LogLevel.VERBOSE, log);

@@ -177,16 +177,14 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.Jobs
 
         public List<AssetOverview> GetAssetsWithServiceTag(List<DeviceResponseDataType> deviceUploadStatus)
         {
-            List<AssetOverview> assetOverviews = new List<AssetOverview>();
-            assetOverviews = pm.Get<AssetOverview>();
+            List<AssetOverview> assetOverviews = pm.Get<AssetOverview>();
 
             var assetMatchingServiceTag = from asset in assetOverviews
                                           from status in deviceUploadStatus
                                           where (asset.ServiceTag.Length > 7 ? asset.ServiceTag.Split('-')[0] : asset.ServiceTag).Equals(status.ServiceTag)
                                           select new { asset, status };
 
-            List<AssetOverview> assetOverview = assetMatchingServiceTag.Select(e => e.asset).ToList();
-            return assetOverview;
+            return assetMatchingServiceTag.Select(e => e.asset).ToList();
         }
     }
 }

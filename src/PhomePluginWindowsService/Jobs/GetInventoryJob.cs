@@ -112,8 +112,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.Jobs
                                      int vlt = switchDeviceSerialNumber.FindAll(item => item.SwitchRole == "32").Count;
                                      if (vlt > 0)
                                      {
-                                        SwitchDeviceSerialNumber switchDeviceSerialNumberObj = new SwitchDeviceSerialNumber();
-                                        switchDeviceSerialNumberObj = switchDeviceSerialNumber.Find(item => !string.IsNullOrEmpty(item.SwitchRole) && item.SwitchRole.Equals("8"));
+                                        SwitchDeviceSerialNumber switchDeviceSerialNumberObj = switchDeviceSerialNumber.Find(item => !string.IsNullOrEmpty(item.SwitchRole) && item.SwitchRole.Equals("8"));
 
                                         if (switchDeviceSerialNumberObj != null)
                                         {
@@ -581,8 +580,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.Jobs
             try
             {
                 IConnector omeReference = ConsoleConnector.Connector;
-                List<Enclosure> enclosures = omeReference.GetEnclosures(deviceId);
-                return enclosures;
+                return omeReference.GetEnclosures(deviceId);
             }
             catch (Exception ex)
             {
