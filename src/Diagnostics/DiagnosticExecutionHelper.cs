@@ -444,7 +444,17 @@ namespace Torritix.Services.PHome.Jobs
         {
             try
             {
-                List<int> acceptableValues = new List<int>(){903,905, 397, 703, 708, 705, 221, 297};
+                List<int> acceptableValues = new List<int>()
+                {
+                    (int)LassoProcessReturnCode.UNABLE_TO_READ_GROUP_load_racadm_FILE,
+                    (int)LassoProcessReturnCode.UNABLE_TO_READ_GROUP_load_ipmi_FILE,
+                    (int)LassoProcessReturnCode.UNABLE_TO_READ_GROUP_load_storage_FILE,
+                    (int)LassoProcessReturnCode.WARNING_AuthenticationFailed,
+                    (int)LassoProcessReturnCode.WARNING_ICMPPingFailed,
+                    (int)LassoProcessReturnCode.WARNING_ConnectionTimedOut,
+                    (int)LassoProcessReturnCode.WARNING_OnetimeSnmpError,
+                    (int)LassoProcessReturnCode.WARNING_DatatypeNotSupportedForMetadata
+                };
                 return (acceptableValues.Contains(code));
             }
             catch(Exception)
