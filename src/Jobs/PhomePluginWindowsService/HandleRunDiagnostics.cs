@@ -30,8 +30,7 @@ namespace Torritix.Services.PHome.Jobs.PhomePluginWindowsService
             AssetOverviewEventArgs ea = e as AssetOverviewEventArgs;
             if (ea != null && ea.deviceServiceTag != null)
             {
-                var dbt = ea.deviceServiceTag;
-                var asset = pm.GetAssetOverviewForServiceTag(dbt);
+                var asset = pm.GetAssetOverviewForServiceTag(ea.deviceServiceTag);
                 HandleDiagnostics(asset);
             }
         }
