@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.IO;
 using Torritix.Services.PHome.Log;
 using System.Net;
+using PhoneHomeCapability.DataContracts;
 
 
 namespace Torritix.Services.PHome.Jobs.JobBases
@@ -221,7 +222,17 @@ namespace Torritix.Services.PHome.Jobs.JobBases
         {
             try
             {
-                List<int> warningCodes = new List<int> { 903, 905, 397, 703, 708, 705, 221, 297 }; 
+                List<int> warningCodes = new List<int>
+                {
+                    (int)LassoProcessReturnCode.UNABLE_TO_READ_GROUP_load_racadm_FILE,
+                    (int)LassoProcessReturnCode.UNABLE_TO_READ_GROUP_load_ipmi_FILE,
+                    (int)LassoProcessReturnCode.UNABLE_TO_READ_GROUP_load_storage_FILE,
+                    (int)LassoProcessReturnCode.WARNING_AuthenticationFailed,
+                    (int)LassoProcessReturnCode.WARNING_ICMPPingFailed,
+                    (int)LassoProcessReturnCode.WARNING_ConnectionTimedOut,
+                    (int)LassoProcessReturnCode.WARNING_OnetimeSnmpError,
+                    (int)LassoProcessReturnCode.WARNING_DatatypeNotSupportedForMetadata
+                };
 
                 return warningCodes.Contains(code);
             }
